@@ -21,7 +21,6 @@ using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.BLE.Abstractions.Exceptions;
 
 using ScottPlot;
 
@@ -469,7 +468,7 @@ namespace FlowController
             try
             {
                 // 1. Stream the download directly to disk (Low memory footprint)
-                string apUrl = "http://192.168.4.1/download";
+                string apUrl = DeviceAccessPointUrl + "/download";
                 string cacheDir = FileSystem.CacheDirectory;
                 string localFilePath = System.IO.Path.Combine(cacheDir, $"temp_history_{deviceIdx}.csv");
 

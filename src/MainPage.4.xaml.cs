@@ -3,13 +3,14 @@ using System.Text;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.BLE.Abstractions.Exceptions;
 using Plugin.BLE.Abstractions.Contracts;
 
 // ─── for file save ───
+#if WINDOWS
 using WinRT;
 using Windows.Storage;
 using Windows.Storage.Pickers;
+#endif
 
 // ─── Scottplot.maui ───
 using ScottPlot;
@@ -18,7 +19,9 @@ using Microsoft.Maui.Graphics;
 using PixelPadding = ScottPlot.PixelPadding;
 using Color = Microsoft.Maui.Graphics.Color;
 using Colors = Microsoft.Maui.Graphics.Colors;
+#if WINDOWS
 using Windows.UI.Popups;
+#endif
 
 // ─── for file output ───
 using System;
@@ -33,7 +36,6 @@ using System.Net.Http.Headers;
 
 
 
-using Microsoft.Maui.Platform;
 using System.Threading.Tasks;
 using System.Net.Sockets;
 using System.Data.Common;
@@ -394,8 +396,8 @@ private void InitializeBiosensorPlots()
         try { BiosensorCh2PlotView.UserInputProcessor.IsEnabled = false; } catch { }
     }
 
-    UpdateZoomButtonVisual(ResetBiosensorCh1ZoomButton, autoScale: true);
-    UpdateZoomButtonVisual(ResetBiosensorCh2ZoomButton, autoScale: true);
+    UpdateZoomButtonVisual(ResetBiosensorCh1ZoomButton, isAutoScale: true);
+    UpdateZoomButtonVisual(ResetBiosensorCh2ZoomButton, isAutoScale: true);
 
     foreach (MauiPlot? plot in new[] { BiosensorCh1PlotView, BiosensorCh2PlotView })
     {

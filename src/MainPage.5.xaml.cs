@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Microsoft.Maui.Graphics;
 using ScottPlot;
 using System.Text.Json;
-using Microsoft.Maui.Platform;
 #if WINDOWS
 using Microsoft.UI.Xaml.Media.Imaging;
 #endif
@@ -297,7 +296,7 @@ namespace FlowController
                 // Make sure the UI state is live before we send
                 ReadBiosensorUiToState(v);
                 // Currently OFF → START.
-                await StartBiosensorAsync(i, channelIndex: 0);
+                await StartBiosensorAsync(i, channel: 0);
             }
             else
             {
@@ -376,7 +375,7 @@ namespace FlowController
                 v.onOff = true;
                 UpdateBiosensorStartButtons();
                 UpdateLEDs();
-                bool started = await StartBiosensorAsync(i, channelIndex: 1);
+                bool started = await StartBiosensorAsync(i, channel: 1);
                 if (!started)
                 {
                     v.channel1On = false;
@@ -410,7 +409,7 @@ namespace FlowController
                 v.onOff = true;
                 UpdateBiosensorStartButtons();
                 UpdateLEDs();
-                bool started = await StartBiosensorAsync(i, channelIndex: 2);
+                bool started = await StartBiosensorAsync(i, channel: 2);
                 if (!started)
                 {
                     v.channel2On = false;
@@ -448,7 +447,7 @@ namespace FlowController
                 PlotDataPoint[] tempCopy;
                 try { tempCopy = v.TemperaturePlotData.ToArray(); }
                 catch { tempCopy = System.Array.Empty<PlotDataPoint>(); }
-                double absoluteZeroTime = v._plotT0;
+                var absoluteZeroTime = v._plotT0;
                 if (ch1Copy.Length > 0 && tempCopy.Length > 0)
                     absoluteZeroTime = ch1Copy[0].Time < tempCopy[0].Time ? ch1Copy[0].Time : tempCopy[0].Time;
                 else if (ch1Copy.Length > 0) absoluteZeroTime = ch1Copy[0].Time;
@@ -457,13 +456,13 @@ namespace FlowController
                 var mousePixel = new ScottPlot.Pixel((float)pos.Value.X, (float)pos.Value.Y);
                 var coords = BiosensorCh1PlotView.Plot.GetCoordinates(mousePixel);
                 var nearest = ch1Copy
-                    .Select(dp => new { dp, dist = Math.Abs(dp.Time - coords.X) })
+                    .Select(dp => new { dp, dist = Math.Abs((dp.Time - absoluteZeroTime).TotalSeconds - coords.X) })
                     .OrderBy(x => x.dist)
                     .FirstOrDefault();
 
                 if (nearest != null)
                 {
-                    double elapsedSeconds = nearest.dp.Time - absoluteZeroTime;
+                    double elapsedSeconds = (nearest.dp.Time - absoluteZeroTime).TotalSeconds;
                     if (elapsedSeconds < 0) elapsedSeconds = 0;
                     TimeSpan t = TimeSpan.FromSeconds(elapsedSeconds);
                     string timeStr = $"{(int)t.TotalHours:D2}:{t.Minutes:D2}:{t.Seconds:D2}";
@@ -481,7 +480,7 @@ namespace FlowController
                     if (_biosensorShowTemperature && tempCopy.Length > 0)
                     {
                         var nearestTemp = tempCopy
-                            .Select(dp => new { dp, dist = Math.Abs(dp.Time - nearest.dp.Time) })
+                            .Select(dp => new { dp, dist = Math.Abs((dp.Time - nearest.dp.Time).TotalSeconds) })
                             .OrderBy(x => x.dist)
                             .FirstOrDefault();
                         if (nearestTemp != null)
@@ -526,7 +525,7 @@ namespace FlowController
                 PlotDataPoint[] tempCopy;
                 try { tempCopy = v.TemperaturePlotData.ToArray(); }
                 catch { tempCopy = System.Array.Empty<PlotDataPoint>(); }
-                double absoluteZeroTime = v._plotT0;
+                var absoluteZeroTime = v._plotT0;
                 if (ch2Copy.Length > 0 && tempCopy.Length > 0)
                     absoluteZeroTime = ch2Copy[0].Time < tempCopy[0].Time ? ch2Copy[0].Time : tempCopy[0].Time;
                 else if (ch2Copy.Length > 0) absoluteZeroTime = ch2Copy[0].Time;
@@ -535,13 +534,13 @@ namespace FlowController
                 var mousePixel = new ScottPlot.Pixel((float)pos.Value.X, (float)pos.Value.Y);
                 var coords = BiosensorCh2PlotView.Plot.GetCoordinates(mousePixel);
                 var nearest = ch2Copy
-                    .Select(dp => new { dp, dist = Math.Abs(dp.Time - coords.X) })
+                    .Select(dp => new { dp, dist = Math.Abs((dp.Time - absoluteZeroTime).TotalSeconds - coords.X) })
                     .OrderBy(x => x.dist)
                     .FirstOrDefault();
 
                 if (nearest != null)
                 {
-                    double elapsedSeconds = nearest.dp.Time - absoluteZeroTime;
+                    double elapsedSeconds = (nearest.dp.Time - absoluteZeroTime).TotalSeconds;
                     if (elapsedSeconds < 0) elapsedSeconds = 0;
                     TimeSpan t = TimeSpan.FromSeconds(elapsedSeconds);
                     string timeStr = $"{(int)t.TotalHours:D2}:{t.Minutes:D2}:{t.Seconds:D2}";
@@ -559,7 +558,7 @@ namespace FlowController
                     if (_biosensorShowTemperature && tempCopy.Length > 0)
                     {
                         var nearestTemp = tempCopy
-                            .Select(dp => new { dp, dist = Math.Abs(dp.Time - nearest.dp.Time) })
+                            .Select(dp => new { dp, dist = Math.Abs((dp.Time - nearest.dp.Time).TotalSeconds) })
                             .OrderBy(x => x.dist)
                             .FirstOrDefault();
                         if (nearestTemp != null)

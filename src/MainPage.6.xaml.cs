@@ -2,16 +2,15 @@ using System.Buffers.Binary;
 using System.Runtime.Versioning;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
+#if WINDOWS
 using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
+#endif
 using ScottPlot;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.BLE.Abstractions.Extensions;
-using Plugin.BLE.Abstractions.Exceptions;
-using Microsoft.Maui.Platform;
 using Microsoft.Win32;
 using Application = Microsoft.Maui.Controls.Application;
 using Color = Microsoft.Maui.Graphics.Color;

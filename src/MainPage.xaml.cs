@@ -1,11 +1,8 @@
 using ScottPlot;
 using ScottPlot.Plottables;
 using Plugin.BLE.Abstractions;
-using Plugin.BLE.Abstractions.Extensions;
-using Microsoft.Maui.Layouts; 
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.BLE.Abstractions.Exceptions;
 using Microsoft.Maui.Controls.Shapes; 
 using Microsoft.Maui.Graphics; 
 using Microsoft.Maui.Controls; 
@@ -15,6 +12,9 @@ using Microsoft.Maui.ApplicationModel;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Color = Microsoft.Maui.Graphics.Color;
+using Colors = Microsoft.Maui.Graphics.Colors;
+using Label = Microsoft.Maui.Controls.Label;
 
 
 namespace FlowController

@@ -231,7 +231,7 @@ namespace FlowController
 
                             // Check if we have all expected steps
                             var steps = accumulatedSeq.Split('|', StringSplitOptions.RemoveEmptyEntries);
-                            int receivedSteps = steps.Count(s => !string.IsNullOrWhiteSpace(ConvertDeviceFormatToDisplay(s.Trim())));
+                            int receivedSteps = steps.Count(s => !string.IsNullOrWhiteSpace(ConvertRockerDeviceFormatToDisplay(s.Trim())));
 
                             if (expectedSteps <= 0 || receivedSteps >= expectedSteps)
                             {

@@ -5,7 +5,6 @@ using BlePermission = Microsoft.Maui.ApplicationModel.Permissions.Bluetooth;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using Shapes = Microsoft.Maui.Controls.Shapes;
-using Plugin.BLE.Abstractions.Exceptions;
 #if ANDROID
 using Android.Net;
 using Android;
@@ -150,6 +149,16 @@ public partial class MainPage : ContentPage
         }
     }
 
+    private static double GetDistance(DateTime time, double value, double x, double y)
+    {
+        return Math.Abs(time.ToOADate() - x);
+    }
+
+    private double ConvertTimeToSeconds(DateTime time)
+    {
+        return (time - flowcontrollerVariables[currentDevice]._t0).TotalSeconds;
+    }
+
     // ==============================================
     // SCREENSHOT AND BUTTON HANDLERS
     // ==============================================
@@ -198,6 +207,23 @@ public partial class MainPage : ContentPage
             await DisplayAlert("Connection Failed", "Could not connect to " + deviceSsid + " Wi-Fi or request timed out.", "OK");
             v._isDownloadingViaWifi = false;
             MainThread.BeginInvokeOnMainThread(() => RecoverDataButton.Text = "RECOVER DATA");
+        }
+    }
+
+    private static string DeviceAccessPointUrl => Preferences.Get("WifiAccessPointUrl", "http://192.168.4.1");
+
+    // The operating system joins the device's network; this checks that its access point answers.
+    private async Task<bool> ConnectToWifiNativeAsync(string ssid, string password)
+    {
+        try
+        {
+            using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
+            using var response = await client.GetAsync(DeviceAccessPointUrl + "/");
+            return response.IsSuccessStatusCode;
+        }
+        catch (Exception)
+        {
+            return false;
         }
     }
 

@@ -1,13 +1,9 @@
-using FlowController.Resources.Bluetooth;
-using FlowController.Resources.Languages;
-using FlowController.Resources.Styles;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.BLE.Abstractions.Exceptions;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
@@ -143,8 +139,30 @@ public partial class MainPage : ContentPage
 
 
     int selectedDevice = 1;
+    int currentDevice = 0;
+    int developer = 0;
     int _selectedSequenceStepIndex = -1;
     private int _selectedRockerSequenceStepIndex = -1;
+
+    private const int MaxAngle = 50;
+    private const int MainLoopIntervalMs = 500;
+    private const int MaxPlotPoints = 2000;
+    private const int RecentBufferSize = 500;
+    private const int MaxHistoricalPoints = MaxPlotPoints - RecentBufferSize;
+
+    private bool _isScanning;
+    private bool _isConnecting;
+    private bool _permissionsChecked;
+    private bool _permissionsGranted;
+    private bool _userIsEditingFlowSP;
+    private bool _userIsEditingVoltage;
+    private bool _isInitializingBiosensorUi;
+    private bool _biosensorShowTemperature;
+
+    private IBluetoothLE _bluetoothLE;
+    private IAdapter _bluetoothAdapter;
+    private ScottPlot.Plottables.Crosshair _flowCrosshair;
+    private ScottPlot.Plottables.Crosshair _voltageCrosshair;
 
     #endregion
     public MainPage()

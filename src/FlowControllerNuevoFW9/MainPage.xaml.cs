@@ -10,7 +10,6 @@ using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Plugin.BLE.Abstractions.Exceptions;
 using ScottPlot.Maui;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using Color = Microsoft.Maui.Graphics.Color;
@@ -20,14 +19,11 @@ using static System.Runtime.InteropServices.JavaScript.JSType;
     using Android.Net;
     using Android.Net.Wifi.P2p;
 #else
-using FlowController.Platforms.Android;
 #endif
-using Microsoft.Maui.Controls.PlatformConfiguration;
 #if WINDOWS
     using Windows.Networking.Connectivity;
     using Microsoft.UI.Xaml.Controls;
 #endif
-using Microsoft.Maui.Controls.PlatformConfiguration.WindowsSpecific;
 using ScottPlot;
 
 namespace FlowController;

@@ -237,8 +237,8 @@ public partial class MainPage : ContentPage
             if (isNotWin)
             {
                 MainThread.BeginInvokeOnMainThread(() => {
-                    BiosensorCh1PlotView.Plot.Axes.Title.TextStyle.Color = black;
-                    BiosensorCh2PlotView.Plot.Axes.Title.TextStyle.Color = black;
+                    BiosensorCh1PlotView.Plot.Axes.Title.Label.ForeColor = black;
+                    BiosensorCh2PlotView.Plot.Axes.Title.Label.ForeColor = black;
                 });
             }
 
@@ -265,11 +265,28 @@ public partial class MainPage : ContentPage
         }
     }
 
+    private void ConfigurePlotStyle(ScottPlot.Maui.MauiPlot plot, string unit)
+    {
+        ScottPlot.Color basicColor = ScottPlot.Color.FromHex("#111111");
+        plot.Plot.XLabel("Time (s)");
+        plot.Plot.YLabel(unit);
+        plot.Plot.Grid.MajorLineColor = ScottPlot.Color.FromHex("#304030");
+        plot.Plot.Layout.Fixed(GetPlotPadding());
+        foreach (ScottPlot.IAxis axis in new ScottPlot.IAxis[] { plot.Plot.Axes.Left, plot.Plot.Axes.Bottom })
+        {
+            axis.Label.ForeColor = basicColor;
+            axis.TickLabelStyle.ForeColor = basicColor;
+            axis.FrameLineStyle.Color = basicColor;
+            axis.MajorTickStyle.Color = basicColor;
+            axis.MinorTickStyle.Color = basicColor;
+        }
+    }
+
     private async Task DownloadBiosensorHistoryViaWifiAsync(biosensorDataVariables var, int deviceIdx)
     {
         try
         {
-            string downloadUrl = "http://192.168.4.1/download";
+            string downloadUrl = DeviceAccessPointUrl + "/download";
 
             string localFilePath = Path.Combine(FileSystem.CacheDirectory, $"temp_bs_history_{deviceIdx}.csv");
 

@@ -1,0 +1,10 @@
+namespace FlowController
+{
+    public partial class App : Application
+    {
+        public App()
+        {
+            MainPage = new MainPage();
+        }
+    }
+}

@@ -1,0 +1,151 @@
+// Stand-in for .NET MAUI (Microsoft.Maui.Controls): headless layouts (Grid, stacks) and single-content views (ContentView, Border, ScrollView).
+using System.Collections;
+using Microsoft.Maui.Graphics;
+
+namespace Microsoft.Maui.Controls
+{
+    [ContentProperty(nameof(Children))]
+    public abstract class Layout : View, IEnumerable<IView>
+    {
+        protected Layout() => Children = new ElementList<IView>(this);
+
+        public IList<IView> Children { get; }
+        public Thickness Padding { get; set; }
+        public bool IsClippedToBounds { get; set; }
+        public int Count => Children.Count;
+
+        public IView this[int index]
+        {
+            get => Children[index];
+            set => Children[index] = value;
+        }
+
+        public void Add(IView child) => Children.Add(child);
+        public void Insert(int index, IView child) => Children.Insert(index, child);
+        public bool Remove(IView child) => Children.Remove(child);
+        public void RemoveAt(int index) => Children.RemoveAt(index);
+        public void Clear() => Children.Clear();
+        public bool Contains(IView child) => Children.Contains(child);
+        public int IndexOf(IView child) => Children.IndexOf(child);
+
+        public IEnumerator<IView> GetEnumerator() => Children.GetEnumerator();
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        internal override IEnumerable<Element> Kids => Children.OfType<Element>();
+    }
+
+    public sealed class RowDefinition
+    {
+        public RowDefinition() { }
+        public RowDefinition(GridLength height) => Height = height;
+        public GridLength Height { get; set; } = GridLength.Star;
+    }
+
+    public sealed class ColumnDefinition
+    {
+        public ColumnDefinition() { }
+        public ColumnDefinition(GridLength width) => Width = width;
+        public GridLength Width { get; set; } = GridLength.Star;
+    }
+
+    public sealed class RowDefinitionCollection : List<RowDefinition>
+    {
+        public RowDefinitionCollection() { }
+        public RowDefinitionCollection(params RowDefinition[] definitions) : base(definitions) { }
+    }
+
+    public sealed class ColumnDefinitionCollection : List<ColumnDefinition>
+    {
+        public ColumnDefinitionCollection() { }
+        public ColumnDefinitionCollection(params ColumnDefinition[] definitions) : base(definitions) { }
+    }
+
+    public class Grid : Layout
+    {
+        public RowDefinitionCollection RowDefinitions { get; set; } = new RowDefinitionCollection();
+        public ColumnDefinitionCollection ColumnDefinitions { get; set; } = new ColumnDefinitionCollection();
+        public double RowSpacing { get; set; }
+        public double ColumnSpacing { get; set; }
+
+        public static int GetRow(BindableObject bindable) => bindable.GetAttached("Grid.Row", 0);
+        public static int GetColumn(BindableObject bindable) => bindable.GetAttached("Grid.Column", 0);
+        public static int GetRowSpan(BindableObject bindable) => bindable.GetAttached("Grid.RowSpan", 1);
+        public static int GetColumnSpan(BindableObject bindable) => bindable.GetAttached("Grid.ColumnSpan", 1);
+        public static void SetRow(BindableObject bindable, int value) => bindable.Attached["Grid.Row"] = value;
+        public static void SetColumn(BindableObject bindable, int value) => bindable.Attached["Grid.Column"] = value;
+        public static void SetRowSpan(BindableObject bindable, int value) => bindable.Attached["Grid.RowSpan"] = value;
+        public static void SetColumnSpan(BindableObject bindable, int value) => bindable.Attached["Grid.ColumnSpan"] = value;
+    }
+
+    public abstract class StackBase : Layout
+    {
+        public double Spacing { get; set; }
+    }
+
+    public class StackLayout : StackBase
+    {
+        public StackOrientation Orientation { get; set; }
+    }
+
+    public class VerticalStackLayout : StackBase
+    {
+    }
+
+    public class HorizontalStackLayout : StackBase
+    {
+    }
+
+    [ContentProperty(nameof(Content))]
+    public class ContentView : View
+    {
+        View content;
+
+        public View Content
+        {
+            get => content;
+            set => content = Adopt(content, value);
+        }
+
+        public Thickness Padding { get; set; }
+
+        internal override IEnumerable<Element> Kids => content == null ? Array.Empty<Element>() : new Element[] { content };
+    }
+
+    [ContentProperty(nameof(Content))]
+    public class Border : View
+    {
+        View content;
+
+        public View Content
+        {
+            get => content;
+            set => content = Adopt(content, value);
+        }
+
+        public Thickness Padding { get; set; }
+        public Brush Stroke { get; set; }
+        public double StrokeThickness { get; set; } = 1;
+        public IShape StrokeShape { get; set; }
+
+        internal override IEnumerable<Element> Kids => content == null ? Array.Empty<Element>() : new Element[] { content };
+    }
+
+    [ContentProperty(nameof(Content))]
+    public class ScrollView : View
+    {
+        View content;
+
+        public View Content
+        {
+            get => content;
+            set => content = Adopt(content, value);
+        }
+
+        public Thickness Padding { get; set; }
+        public ScrollOrientation Orientation { get; set; }
+        public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
+        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
+
+        internal override IEnumerable<Element> Kids => content == null ? Array.Empty<Element>() : new Element[] { content };
+    }
+}
