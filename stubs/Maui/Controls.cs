@@ -1,10 +1,9 @@
-// Stand-in for .NET MAUI (Microsoft.Maui.Controls): headless controls (Label, Button, Entry, Picker, Slider, CheckBox, ...) and shapes.
+// Stand-in for .NET MAUI (Microsoft.Maui.Controls): headless controls (Label, Button, Entry, Picker, Slider, CheckBox, ...) and RoundRectangle.
 using System.Collections;
 using Microsoft.Maui.Graphics;
 
 namespace Microsoft.Maui.Controls
 {
-    [ContentProperty(nameof(Text))]
     public class Label : View
     {
         public string Text { get; set; }
@@ -12,10 +11,6 @@ namespace Microsoft.Maui.Controls
         public double FontSize { get; set; } = 14;
         public FontAttributes FontAttributes { get; set; }
         public string FontFamily { get; set; }
-        public TextAlignment HorizontalTextAlignment { get; set; }
-        public TextAlignment VerticalTextAlignment { get; set; }
-        public LineBreakMode LineBreakMode { get; set; } = LineBreakMode.WordWrap;
-        public int MaxLines { get; set; } = -1;
         public Thickness Padding { get; set; }
     }
 
@@ -27,14 +22,8 @@ namespace Microsoft.Maui.Controls
         public FontAttributes FontAttributes { get; set; }
         public string FontFamily { get; set; }
         public int CornerRadius { get; set; } = -1;
-        public Color BorderColor { get; set; }
-        public double BorderWidth { get; set; } = -1;
-        public Thickness Padding { get; set; }
-        public LineBreakMode LineBreakMode { get; set; }
 
         public event EventHandler Clicked;
-        public event EventHandler Pressed;
-        public event EventHandler Released;
 
         public void SendClicked()
         {
@@ -43,9 +32,6 @@ namespace Microsoft.Maui.Controls
                 Clicked?.Invoke(this, EventArgs.Empty);
             }
         }
-
-        public void SendPressed() => Pressed?.Invoke(this, EventArgs.Empty);
-        public void SendReleased() => Released?.Invoke(this, EventArgs.Empty);
     }
 
     public class Entry : View
@@ -67,16 +53,8 @@ namespace Microsoft.Maui.Controls
         }
 
         public string Placeholder { get; set; }
-        public Color PlaceholderColor { get; set; }
-        public Color TextColor { get; set; }
-        public double FontSize { get; set; } = 14;
-        public FontAttributes FontAttributes { get; set; }
-        public string FontFamily { get; set; }
         public Keyboard Keyboard { get; set; } = Keyboard.Default;
         public bool IsReadOnly { get; set; }
-        public int MaxLength { get; set; } = int.MaxValue;
-        public TextAlignment HorizontalTextAlignment { get; set; }
-        public TextAlignment VerticalTextAlignment { get; set; }
 
         public event EventHandler<TextChangedEventArgs> TextChanged;
         public event EventHandler Completed;
@@ -97,11 +75,6 @@ namespace Microsoft.Maui.Controls
         object selectedItem;
 
         public string Title { get; set; }
-        public Color TitleColor { get; set; }
-        public Color TextColor { get; set; }
-        public double FontSize { get; set; } = 14;
-        public string FontFamily { get; set; }
-        public FontAttributes FontAttributes { get; set; }
         public IList<string> Items { get; } = new List<string>();
 
         public IList ItemsSource
@@ -192,16 +165,7 @@ namespace Microsoft.Maui.Controls
             }
         }
 
-        public Color MinimumTrackColor { get; set; }
-        public Color MaximumTrackColor { get; set; }
-        public Color ThumbColor { get; set; }
-
         public event EventHandler<ValueChangedEventArgs> ValueChanged;
-        public event EventHandler DragStarted;
-        public event EventHandler DragCompleted;
-
-        public void SendDragStarted() => DragStarted?.Invoke(this, EventArgs.Empty);
-        public void SendDragCompleted() => DragCompleted?.Invoke(this, EventArgs.Empty);
     }
 
     public class CheckBox : View
@@ -229,13 +193,11 @@ namespace Microsoft.Maui.Controls
     public class Image : View
     {
         public ImageSource Source { get; set; }
-        public Aspect Aspect { get; set; }
     }
 
     public class BoxView : View
     {
         public Color Color { get; set; }
-        public CornerRadius CornerRadius { get; set; }
     }
 
     public class ActivityIndicator : View
@@ -249,19 +211,6 @@ namespace Microsoft.Maui.Controls.Shapes
 {
     public abstract class Shape : View, IShape
     {
-        public Brush Fill { get; set; }
-        public Brush Stroke { get; set; }
-        public double StrokeThickness { get; set; } = 1;
-    }
-
-    public sealed class Ellipse : Shape
-    {
-    }
-
-    public sealed class Rectangle : Shape
-    {
-        public double RadiusX { get; set; }
-        public double RadiusY { get; set; }
     }
 
     public sealed class RoundRectangle : Shape

@@ -50,8 +50,6 @@ namespace Microsoft.Maui.Controls
         internal virtual IEnumerable<BindableObject> InheritingChildren() => Array.Empty<BindableObject>();
 
         protected virtual void OnBindingContextChanged() => BindingContextChanged?.Invoke(this, EventArgs.Empty);
-
-        internal T GetAttached<T>(string key, T defaultValue) => Attached.TryGetValue(key, out var v) ? (T)v : defaultValue;
     }
 
     public abstract class Element : BindableObject, IVisualTreeElement
@@ -103,41 +101,17 @@ namespace Microsoft.Maui.Controls
         public bool IsVisible { get; set; } = true;
         public bool IsEnabled { get; set; } = true;
         public Color BackgroundColor { get; set; }
-        public Brush Background { get; set; }
         public double WidthRequest { get; set; } = -1;
         public double HeightRequest { get; set; } = -1;
-        public double MinimumWidthRequest { get; set; } = -1;
-        public double MinimumHeightRequest { get; set; } = -1;
-        public double Opacity { get; set; } = 1;
-        public bool InputTransparent { get; set; }
         public bool IsFocused { get; private set; }
 
         public double Width => bounds.Width >= 0 ? bounds.Width : WidthRequest;
         public double Height => bounds.Height >= 0 ? bounds.Height : HeightRequest;
         public Rect Bounds => bounds;
 
-        public event EventHandler<FocusEventArgs> Focused;
-        public event EventHandler<FocusEventArgs> Unfocused;
-        public event EventHandler SizeChanged;
+        public bool Focus() => IsFocused = true;
 
-        public bool Focus()
-        {
-            if (!IsFocused)
-            {
-                IsFocused = true;
-                Focused?.Invoke(this, new FocusEventArgs(this, true));
-            }
-            return true;
-        }
-
-        public void Unfocus()
-        {
-            if (IsFocused)
-            {
-                IsFocused = false;
-                Unfocused?.Invoke(this, new FocusEventArgs(this, false));
-            }
-        }
+        public void Unfocus() => IsFocused = false;
 
         public void Layout(Rect bounds)
         {
@@ -146,7 +120,6 @@ namespace Microsoft.Maui.Controls
             if (resized)
             {
                 OnSizeAllocated(bounds.Width, bounds.Height);
-                SizeChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 

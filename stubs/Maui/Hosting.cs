@@ -1,4 +1,4 @@
-// Stand-in for .NET MAUI hosting (MauiApp, MauiAppBuilder, UseMauiApp, ConfigureFonts): the platform gets the app from MauiApp.Services.
+// Stand-in for .NET MAUI hosting (MauiApp, MauiAppBuilder, UseMauiApp): the platform gets the app from MauiApp.Services.
 using Microsoft.Maui.Hosting;
 
 namespace Microsoft.Maui
@@ -10,15 +10,9 @@ namespace Microsoft.Maui
 
 namespace Microsoft.Maui.Hosting
 {
-    public interface IFontCollection
-    {
-        void AddFont(string filename, string alias = null);
-    }
-
     public sealed class MauiAppBuilder
     {
         internal Type ApplicationType;
-        internal readonly Dictionary<string, string> Fonts = new Dictionary<string, string>();
 
         public MauiApp Build() => new MauiApp(this);
     }
@@ -41,24 +35,6 @@ namespace Microsoft.Maui.Hosting
                 return application ??= Activator.CreateInstance(builder.ApplicationType);
             }
             return null;
-        }
-    }
-
-    public static class FontsMauiAppBuilderExtensions
-    {
-        sealed class FontCollection : IFontCollection
-        {
-            readonly MauiAppBuilder builder;
-
-            public FontCollection(MauiAppBuilder builder) => this.builder = builder;
-
-            public void AddFont(string filename, string alias = null) => builder.Fonts[alias ?? Path.GetFileNameWithoutExtension(filename)] = filename;
-        }
-
-        public static MauiAppBuilder ConfigureFonts(this MauiAppBuilder builder, Action<IFontCollection> configureDelegate)
-        {
-            configureDelegate?.Invoke(new FontCollection(builder));
-            return builder;
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stand-in for .NET MAUI (Microsoft.Maui.Controls): headless item views (ListView, CollectionView), templates and cells.
 using System.Collections;
 using System.Collections.Specialized;
-using Microsoft.Maui.Graphics;
 
 namespace Microsoft.Maui.Controls
 {
@@ -9,9 +8,7 @@ namespace Microsoft.Maui.Controls
     {
         readonly Func<object> loadTemplate;
 
-        public DataTemplate() { }
         public DataTemplate(Func<object> loadTemplate) => this.loadTemplate = loadTemplate;
-        public DataTemplate(Type type) => loadTemplate = () => Activator.CreateInstance(type);
 
         public object CreateContent() => loadTemplate?.Invoke();
     }
@@ -32,13 +29,6 @@ namespace Microsoft.Maui.Controls
         }
 
         internal override IEnumerable<Element> Kids => view == null ? Array.Empty<Element>() : new Element[] { view };
-    }
-
-    public class TextCell : Cell
-    {
-        public string Text { get; set; }
-        public Color TextColor { get; set; }
-        public string Detail { get; set; }
     }
 
     public abstract class ItemsView : View
@@ -83,18 +73,11 @@ namespace Microsoft.Maui.Controls
 
         Element MakeItem(object item)
         {
-            var content = itemTemplate?.CreateContent() ?? DefaultContent();
-            var element = content as Element ?? new Label { Text = item?.ToString() };
-            if (element is TextCell cell && itemTemplate == null)
-            {
-                cell.Text = item?.ToString();
-            }
+            var element = itemTemplate?.CreateContent() as Element ?? new Label { Text = item?.ToString() };
             element.BindingContext = item;
             element.Parent = this;
             return element;
         }
-
-        internal virtual object DefaultContent() => new Label();
 
         void Rebuild()
         {
@@ -111,6 +94,11 @@ namespace Microsoft.Maui.Controls
 
         void OnCollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            if (Dispatcher != null && Dispatcher.IsDispatchRequired)
+            {
+                Dispatcher.Dispatch(Rebuild);
+                return;
+            }
             if (e.Action == NotifyCollectionChangedAction.Reset || e.Action == NotifyCollectionChangedAction.Move
                 || (e.OldItems != null && e.OldStartingIndex < 0) || (e.NewItems != null && e.NewStartingIndex < 0))
             {
@@ -149,65 +137,24 @@ namespace Microsoft.Maui.Controls
                     return;
                 }
                 selectedItem = value;
-                var index = -1;
-                for (int i = 0; i < ItemElements.Count && value != null; i++)
-                {
-                    if (Equals(ItemAt(i), value))
-                    {
-                        index = i;
-                        break;
-                    }
-                }
+                var index = value == null ? -1 : ItemElements.ToList().FindIndex(e => Equals(e.BindingContext, value));
                 ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(value, index));
             }
         }
 
-        public ListViewSelectionMode SelectionMode { get; set; } = ListViewSelectionMode.Single;
-        public bool HasUnevenRows { get; set; }
-        public int RowHeight { get; set; } = -1;
-        public SeparatorVisibility SeparatorVisibility { get; set; }
-        public Color SeparatorColor { get; set; }
-
         public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
         public event EventHandler<ItemTappedEventArgs> ItemTapped;
-
-        internal override object DefaultContent() => new TextCell();
 
         public void NotifyRowTapped(int index, Cell cell = null)
         {
             var item = ItemAt(index);
-            if (SelectionMode != ListViewSelectionMode.None)
-            {
-                SelectedItem = item;
-            }
+            SelectedItem = item;
             ItemTapped?.Invoke(this, new ItemTappedEventArgs(null, item, index));
         }
     }
 
     public class CollectionView : ItemsView
     {
-        object selectedItem;
-
-        public SelectionMode SelectionMode { get; set; }
-        public object EmptyView { get; set; }
-
-        public object SelectedItem
-        {
-            get => selectedItem;
-            set
-            {
-                if (Equals(selectedItem, value))
-                {
-                    return;
-                }
-                var old = selectedItem;
-                selectedItem = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(
-                    old == null ? Array.Empty<object>() : new[] { old },
-                    value == null ? Array.Empty<object>() : new[] { value }));
-            }
-        }
-
-        public event EventHandler<SelectionChangedEventArgs> SelectionChanged;
+        public object SelectedItem { get; set; }
     }
 }

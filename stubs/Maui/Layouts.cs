@@ -1,4 +1,4 @@
-// Stand-in for .NET MAUI (Microsoft.Maui.Controls): headless layouts (Grid, stacks) and single-content views (ContentView, Border, ScrollView).
+// Stand-in for .NET MAUI (Microsoft.Maui.Controls): headless layouts (Grid, stacks) and single-content views (Border, ScrollView).
 using System.Collections;
 using Microsoft.Maui.Graphics;
 
@@ -11,22 +11,8 @@ namespace Microsoft.Maui.Controls
 
         public IList<IView> Children { get; }
         public Thickness Padding { get; set; }
-        public bool IsClippedToBounds { get; set; }
-        public int Count => Children.Count;
-
-        public IView this[int index]
-        {
-            get => Children[index];
-            set => Children[index] = value;
-        }
 
         public void Add(IView child) => Children.Add(child);
-        public void Insert(int index, IView child) => Children.Insert(index, child);
-        public bool Remove(IView child) => Children.Remove(child);
-        public void RemoveAt(int index) => Children.RemoveAt(index);
-        public void Clear() => Children.Clear();
-        public bool Contains(IView child) => Children.Contains(child);
-        public int IndexOf(IView child) => Children.IndexOf(child);
 
         public IEnumerator<IView> GetEnumerator() => Children.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -67,10 +53,6 @@ namespace Microsoft.Maui.Controls
         public double RowSpacing { get; set; }
         public double ColumnSpacing { get; set; }
 
-        public static int GetRow(BindableObject bindable) => bindable.GetAttached("Grid.Row", 0);
-        public static int GetColumn(BindableObject bindable) => bindable.GetAttached("Grid.Column", 0);
-        public static int GetRowSpan(BindableObject bindable) => bindable.GetAttached("Grid.RowSpan", 1);
-        public static int GetColumnSpan(BindableObject bindable) => bindable.GetAttached("Grid.ColumnSpan", 1);
         public static void SetRow(BindableObject bindable, int value) => bindable.Attached["Grid.Row"] = value;
         public static void SetColumn(BindableObject bindable, int value) => bindable.Attached["Grid.Column"] = value;
         public static void SetRowSpan(BindableObject bindable, int value) => bindable.Attached["Grid.RowSpan"] = value;
@@ -82,33 +64,12 @@ namespace Microsoft.Maui.Controls
         public double Spacing { get; set; }
     }
 
-    public class StackLayout : StackBase
-    {
-        public StackOrientation Orientation { get; set; }
-    }
-
     public class VerticalStackLayout : StackBase
     {
     }
 
     public class HorizontalStackLayout : StackBase
     {
-    }
-
-    [ContentProperty(nameof(Content))]
-    public class ContentView : View
-    {
-        View content;
-
-        public View Content
-        {
-            get => content;
-            set => content = Adopt(content, value);
-        }
-
-        public Thickness Padding { get; set; }
-
-        internal override IEnumerable<Element> Kids => content == null ? Array.Empty<Element>() : new Element[] { content };
     }
 
     [ContentProperty(nameof(Content))]
@@ -142,9 +103,6 @@ namespace Microsoft.Maui.Controls
         }
 
         public Thickness Padding { get; set; }
-        public ScrollOrientation Orientation { get; set; }
-        public ScrollBarVisibility VerticalScrollBarVisibility { get; set; }
-        public ScrollBarVisibility HorizontalScrollBarVisibility { get; set; }
 
         internal override IEnumerable<Element> Kids => content == null ? Array.Empty<Element>() : new Element[] { content };
     }

@@ -17,11 +17,6 @@ namespace Microsoft.Maui.Controls
     {
         internal static readonly ModalNavigation Modal = new ModalNavigation();
 
-        public string Title { get; set; }
-        public Thickness Padding { get; set; }
-        public bool IsBusy { get; set; }
-        public ImageSource BackgroundImageSource { get; set; }
-
         public Task DisplayAlert(string title, string message, string cancel) => Alert.Show(title, message, false, cancel);
 
         public async Task<bool> DisplayAlert(string title, string message, string accept, string cancel)
@@ -32,17 +27,6 @@ namespace Microsoft.Maui.Controls
         public Task<string> DisplayActionSheet(string title, string cancel, string destruction, params string[] buttons)
         {
             return Alert.Show(title, null, true, (buttons ?? Array.Empty<string>()).Append(destruction).Append(cancel).ToArray());
-        }
-
-        internal void SendAppearing() => OnAppearing();
-        internal void SendDisappearing() => OnDisappearing();
-
-        protected virtual void OnAppearing()
-        {
-        }
-
-        protected virtual void OnDisappearing()
-        {
         }
     }
 
@@ -69,7 +53,6 @@ namespace Microsoft.Maui.Controls
         public Color BarBackgroundColor { get; set; }
         public Color BarTextColor { get; set; }
 
-        public static bool GetHasNavigationBar(BindableObject page) => page.GetAttached("NavigationPage.HasNavigationBar", true);
         public static void SetHasNavigationBar(BindableObject page, bool value) => page.Attached["NavigationPage.HasNavigationBar"] = value;
         public static void SetHasBackButton(Page page, bool value) => page.Attached["NavigationPage.HasBackButton"] = value;
 
@@ -104,7 +87,6 @@ namespace Microsoft.Maui.Controls
             {
                 stack.Add(page);
             }
-            page.SendAppearing();
             return Task.CompletedTask;
         }
 
@@ -122,7 +104,6 @@ namespace Microsoft.Maui.Controls
                 page = stack[^1];
                 stack.RemoveAt(stack.Count - 1);
             }
-            page.SendDisappearing();
             return Task.FromResult(page);
         }
     }

@@ -27,11 +27,14 @@ namespace Microsoft.Maui.Headless
             Application.Current = null;
             Storage.Preferences.Clear();
             Current = this;
+            Dispatcher = new Dispatcher(this);
             thread = new Thread(Loop) { IsBackground = true, Name = "UI thread" };
             thread.Start();
         }
 
         public static new UiThread Current { get; private set; }
+
+        internal Dispatcher Dispatcher { get; private set; }
 
         public bool IsCurrent => Thread.CurrentThread == thread;
 
@@ -48,24 +51,6 @@ namespace Microsoft.Maui.Headless
                 Monitor.Pulse(queue);
             }
         }
-
-        public override void Send(SendOrPostCallback d, object state)
-        {
-            if (IsCurrent)
-            {
-                d(state);
-            }
-            else
-            {
-                Invoke(() =>
-                {
-                    d(state);
-                    return true;
-                }).GetAwaiter().GetResult();
-            }
-        }
-
-        public override SynchronizationContext CreateCopy() => this;
 
         public override void OperationStarted()
         {
@@ -89,7 +74,10 @@ namespace Microsoft.Maui.Headless
             var tcs = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
             Post(_ =>
             {
-                userInput.Value = asUserInput;
+                if (asUserInput)
+                {
+                    userInput.Value = true;
+                }
                 try
                 {
                     tcs.SetResult(f());

@@ -90,6 +90,8 @@ namespace MauiHost
                         _ => throw new CommandException("bluetooth on|off"),
                     };
                     return "Bluetooth is " + (DeviceSimulator.BluetoothOn ? "on" : "off");
+                case "wait":
+                    throw new CommandException("wait SECONDS");
                 default:
                     throw new CommandException($"unknown command \"{command}\" (screen, tap, enter, pick, slide, item, check, answer, plot, wifi, bluetooth, wait)");
             }
@@ -155,10 +157,11 @@ namespace MauiHost
 
         static string Check(Host host, string text)
         {
-            var label = Screen.Walk(Root(host)).Select(e => e.element).OfType<Label>().FirstOrDefault(l => l.Text?.Contains(text) == true)
-                ?? throw new CommandException($"no label holds \"{text}\"");
-            var box = (label.Parent as Layout)?.Children.OfType<CheckBox>().FirstOrDefault(c => c.IsVisible)
-                ?? throw new CommandException($"the row of \"{label.Text}\" has no check box");
+            var rows = Screen.Walk(Root(host)).Select(e => e.element).OfType<Label>()
+                .Select(l => (label: l, box: (l.Parent as Layout)?.Children.OfType<CheckBox>().FirstOrDefault(c => c.IsVisible)))
+                .Where(r => r.box != null && r.label.Text != null).ToList();
+            var box = (rows.FirstOrDefault(r => r.label.Text == text).box ?? rows.FirstOrDefault(r => r.label.Text.Contains(text)).box)
+                ?? throw new CommandException($"no check box row holds \"{text}\"");
             Usable(box);
             box.IsChecked = !box.IsChecked;
             return "";

@@ -30,7 +30,6 @@ namespace MauiHost
                 return page;
             });
             Settle();
-            Errors();
         }
 
         public Page Page { get; }
@@ -56,6 +55,10 @@ namespace MauiHost
             catch (CommandException e)
             {
                 output.Append("error: ").Append(e.Message);
+            }
+            catch (Exception e)
+            {
+                output.Append($"app error: {e.GetType().Name}: {e.Message}");
             }
             Settle();
             foreach (var error in Errors())
@@ -112,7 +115,7 @@ namespace MauiHost
         }
     }
 
-    public sealed class CommandException : Exception
+    internal sealed class CommandException : Exception
     {
         public CommandException(string message) : base(message) { }
     }

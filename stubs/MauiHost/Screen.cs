@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 using Microsoft.Maui.Headless;
 using ScottPlot.Maui;
@@ -17,8 +16,7 @@ namespace MauiHost
             var sb = new StringBuilder();
             var modal = page.Navigation.ModalStack.LastOrDefault();
             var root = modal is NavigationPage nav ? nav.CurrentPage : modal ?? page;
-            sb.Append(modal != null ? "modal page" : "page").Append(' ').Append(root.GetType().Name);
-            sb.Append(string.IsNullOrEmpty(root.Title) ? "" : $" \"{root.Title}\"");
+            sb.Append(modal != null ? "modal page " : "page ").Append(root.GetType().Name);
             Print(sb, root, 1);
             foreach (var alert in Alert.Open)
             {
@@ -97,7 +95,7 @@ namespace MauiHost
                     break;
                 case MauiPlot m:
                     var limits = m.Plot.Axes.GetLimits();
-                    parts.Add($"{m.Plot.GetPlottables().Count()} plottables, x {Num(limits.Left)}..{Num(limits.Right)}, y {Num(limits.Bottom)}..{Num(limits.Top)}");
+                    parts.Add($"{m.PixelWidth}x{m.PixelHeight}, {m.Plot.GetPlottables().Count()} plottables, x {Num(limits.Left)}..{Num(limits.Right)}, y {Num(limits.Bottom)}..{Num(limits.Top)}");
                     break;
                 case ItemsView items:
                     parts.Add($"{Children(items).Count()} items");
@@ -108,9 +106,6 @@ namespace MauiHost
                     break;
                 case BoxView box:
                     parts.Add(ColorText("color", box.Color ?? box.BackgroundColor));
-                    break;
-                case Shape shape:
-                    parts.Add(ColorText("fill", (shape.Fill as SolidColorBrush)?.Color));
                     break;
                 default:
                     if (e.StyleId == null && !Tappable(e))
@@ -132,7 +127,7 @@ namespace MauiHost
         // An item of a list: its texts in one line, with its frame's colours.
         static string ItemLine(Element item)
         {
-            var texts = Walk(item).Select(x => x.element).Select(x => x is Label l ? l.Text : x is TextCell c ? c.Text : x is Button b ? b.Text : null)
+            var texts = Walk(item).Select(x => x.element).Select(x => x is Label l ? l.Text : x is Button b ? b.Text : null)
                 .Where(t => !string.IsNullOrEmpty(t)).Select(Quote);
             var frame = item is ViewCell cell ? cell.View : item;
             var colors = frame is Border border
@@ -181,7 +176,7 @@ namespace MauiHost
             return new List<Element>();
         }
 
-        static string Text(Element e) => e is Button b ? b.Text : e is Label l ? l.Text : e is TextCell c ? c.Text : null;
+        static string Text(Element e) => e is Button b ? b.Text : e is Label l ? l.Text : null;
 
         static bool Tappable(Element e) => e is View v && v.GestureRecognizers.OfType<TapGestureRecognizer>().Any();
 
