@@ -114,12 +114,12 @@ namespace FlowController
                 // Create coordinate arrays
                 var flowCoords = flowDataSnapshot
                     .OrderBy(dp => dp.Time)
-                    .Select(dp => new Coordinates(dp.Time.ToOADate(), dp.Value))
+                    .Select(dp => new Coordinates((dp.Time - v._t0).TotalSeconds, dp.Value))
                     .ToArray();
 
                 var voltageCoords = voltageDataSnapshot
                     .OrderBy(dp => dp.Time)
-                    .Select(dp => new Coordinates(dp.Time.ToOADate(), dp.Value))
+                    .Select(dp => new Coordinates((dp.Time - v._t0).TotalSeconds, dp.Value))
                     .ToArray();
 
                 // Clear and replot

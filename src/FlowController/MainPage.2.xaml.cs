@@ -149,9 +149,9 @@ public partial class MainPage : ContentPage
         }
     }
 
-    private static double GetDistance(DateTime time, double value, double x, double y)
+    private double GetDistance(DateTime time, double value, double x, double y)
     {
-        return Math.Abs(time.ToOADate() - x);
+        return Math.Abs(ConvertTimeToSeconds(time) - x);
     }
 
     private double ConvertTimeToSeconds(DateTime time)
