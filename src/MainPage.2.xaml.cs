@@ -557,7 +557,7 @@ namespace FlowController
                     finalVoltage.Add(new PlotDataPoint { Time = absoluteTime, Value = item.voltVal });
                 }
 
-                var._t0 = t0;
+                if (finalFlow.Count > 0) var._t0 = t0;
 
                 // 2. Local memory downsampling
                 int safeBufferThreshold = Math.Min(RecentBufferSize, finalFlow.Count);

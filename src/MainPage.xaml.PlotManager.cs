@@ -473,6 +473,7 @@ namespace FlowController
             await Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() =>
             {
                 v.SequenceSteps.Clear();
+                v._lastStepVisualState.Clear();
                 foreach (string step in newSteps)
                 {
                     v.SequenceSteps.Add(new SequenceStepItem { BaseText = step, Progress = "" });

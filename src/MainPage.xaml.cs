@@ -336,10 +336,12 @@ namespace FlowController
                         if (rockerVariables[currentDevice].panelSelected == 0)
                         {
                             RockerControlPanel.IsVisible = true;
+                            ProgramButton.Text = "SEQUENCE";
                         }
                         if (rockerVariables[currentDevice].panelSelected == 2)
                         {
                             RockerSequencePanel.IsVisible = true;
+                            ProgramButton.Text = "HOME";
                         }
                         UpdateLEDs();
                     }

@@ -815,6 +815,8 @@ public partial class MainPage : ContentPage
         {
             _selectedSequenceStepIndex = -1;
             SequenceStepsCollection.SelectedItem = null;
+            border.BackgroundColor = Colors.White;
+            border.Stroke = Colors.Transparent;
             return;
         }
 

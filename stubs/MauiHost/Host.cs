@@ -19,6 +19,8 @@ namespace MauiHost
         public Host()
         {
             DeviceSimulator.Reset();
+            // The platform is a Windows desktop (DeviceInfo says WinUI), whose user profile has a Downloads folder.
+            Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
             ui = new UiThread();
             Preferences.Set("WifiAccessPointUrl", DeviceSimulator.WifiServerUrl);
             Page = OnUi(() =>

@@ -237,7 +237,7 @@ namespace Plugin.BLE.Simulation
         sealed class Channel
         {
             public string Mode, Block;
-            public double Interval, Frequency, Left;
+            public double Interval, Frequency, Left, Z0;
             public int StopAfter, Count;
             public bool On;
         }
@@ -306,11 +306,13 @@ namespace Plugin.BLE.Simulation
             switch (c.Mode)
             {
                 case "TEER":
-                    // Cell layer resistance rt with its membrane capacitance (1 μF) behind a 150 Ω medium; ZN is per cm² (0.33 cm² insert).
+                    // Cell layer resistance rt with its membrane capacitance (1 μF) behind a 150 Ω medium; ZN is |Z|/|Z₀|, Z₀ the run's first.
                     double rt = (i == 0 ? 1000 : 850) + 400 * (1 - Math.Exp(-Time / 1800));
                     double wrc = 2 * Math.PI * Math.Max(c.Frequency, 0.1) * rt * 1e-6;
                     double z = (150 + rt / Math.Sqrt(1 + wrc * wrc)) * (1 + 0.002 * n);
-                    values = $"Z{F(z, "0.0")};ZN{F(z * 0.33, "0.0000")}";
+                    if (c.Count == 0)
+                        c.Z0 = z;
+                    values = $"Z{F(z, "0.0")};ZN{F(z / c.Z0, "0.0000")}";
                     break;
                 case "PH":
                     // Electrode potential of 59.16 mV per pH unit, 0 V at pH 7.

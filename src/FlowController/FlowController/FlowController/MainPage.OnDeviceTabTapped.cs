@@ -181,6 +181,7 @@ namespace FlowController
 
                     RockerSequenceStepsCollection.ItemsSource = rockerVariables[currentDevice].SequenceSteps;
                     var rv = rockerVariables[currentDevice];
+                    RockerStartStopSequenceButton.Text = rv._isSequenceRunning ? "STOP SEQUENCE" : "START SEQUENCE";
 
                     if (rv.moveToAngle_Sq_Visible)
                     {
@@ -473,7 +474,7 @@ namespace FlowController
             var v = flowcontrollerVariables[currentDevice];
             if (!v.autoManual)
             {
-                _userIsEditingVoltage = true;
+                _userIsEditingVoltage = false;
                 v.voltageStr = ((Entry)sender).Text;
                 if (double.TryParse(v.voltageStr, out double val))
                 {

@@ -1,0 +1,159 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using MauiHost;
+using Plugin.BLE.Simulation;
+using Xunit;
+
+namespace FlowController.Tests
+{
+    public class BiosensorTests
+    {
+        // Scans in the current tab and connects list item `item` (after a scan: [4] is the first biosensor not yet connected).
+        static void Connect(Host host, int item = 4)
+        {
+            host.Run("tap SCAN DEVICES");
+            Assert.Equal("", host.Run($"item foundBLEDevicesListView {item}"));
+            Until(host, () => host.Run("screen").Contains("#BiosensorControlPanel"));
+        }
+
+        static void Until(Host host, Func<bool> done, double seconds = 10)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
+                host.Run("wait 0.2");
+            }
+        }
+
+        static string Line(Host host, string name) =>
+            host.Run("screen").Split('\n').FirstOrDefault(l => l.Contains("#" + name + " ")) ?? "";
+
+        static void StartTeerEverySecond(Host host, string button = "START")
+        {
+            host.Run("pick BiosensorChannel1Picker TEER");
+            host.Run("enter BiosensorCh1TeerIntervalHoursEntry 0");
+            host.Run("enter BiosensorCh1TeerIntervalMinutesEntry 0");
+            Assert.Equal("", host.Run("tap " + button));
+        }
+
+        [Fact]
+        public void TeerPickedShowsItsPanelStartSendsItsFrameAndMeasurementsFollowTheDevice()
+        {
+            using var host = new Host();
+            Connect(host);
+            var device = DeviceSimulator.Find("Biosensor_01");
+            Assert.DoesNotContain("#BiosensorCh1TeerPanel", host.Run("screen"));
+            StartTeerEverySecond(host);
+            Assert.Contains("#BiosensorCh1TeerPanel", host.Run("screen"));
+            Assert.Contains("TEER;CH1;0;12.5;-1;", device.ReceivedFrames);
+
+            Until(host, () => Line(host, "BiosensorCh1TeerNextLabel").Contains("Next measurement in 1s"));
+            string first = Line(host, "BiosensorCh1TeerValueEntry");
+            Until(host, () => Line(host, "BiosensorCh1TeerValueEntry") != first);
+            var screen = host.Run("screen");
+            Assert.Matches("#BiosensorCh1TeerValueEntry \"(0,99|1,00)\\d\\d\"", screen);
+            Assert.Contains("#BiosensorCh1TeerOhmsUnit \"kΩ\"", screen);
+            Assert.Contains("#BiosensorTemperatureEntry \"37,", screen);
+            Assert.Contains("#BiosensorSendButton \"STOP\"", screen);
+
+            double ohms = double.Parse(Regex.Match(screen, "#BiosensorCh1TeerOhmsEntry \"([\\d,]+)\"").Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture) * 1000;
+            double z = double.Parse(Regex.Match(device.Status, ";Z([\\d.]+);").Groups[1].Value, CultureInfo.InvariantCulture);
+            Assert.InRange(ohms, z * 0.99, z * 1.01);
+
+            host.Run("tap STOP");
+            Assert.Equal("!", device.ReceivedFrames.Last());
+            Assert.DoesNotContain("WA", device.Status);
+        }
+
+        [Fact]
+        public void StartWithNoModeGivesNoModeSelectedAndSendsNothing()
+        {
+            using var host = new Host();
+            Connect(host);
+            Assert.Contains("alert: \"No mode selected\"", host.Run("tap START"));
+            host.Run("answer OK");
+            Assert.DoesNotContain(DeviceSimulator.Find("Biosensor_01").ReceivedFrames, f => !f.StartsWith("N;"));
+            Assert.Contains("#BiosensorSendButton \"START\"", host.Run("screen"));
+        }
+
+        [Fact]
+        public void ChannelTwoStartsAndStopsAloneWhileChannelOneGoesOn()
+        {
+            using var host = new Host();
+            Connect(host);
+            var device = DeviceSimulator.Find("Biosensor_01");
+            StartTeerEverySecond(host, "START CHANNEL 1");
+            host.Run("pick BiosensorChannel2Picker pH");
+            host.Run("tap START CHANNEL 2");
+            Until(host, () => device.Status.Contains(";WB") && Line(host, "BiosensorCh2PhValueEntry").Contains(" V\""));
+            Assert.Contains("PH;CH2;3600;-1;", device.ReceivedFrames);
+            Assert.Contains(";WA", device.Status);
+
+            host.Run("tap STOP CHANNEL 2");
+            Until(host, () => !device.Status.Contains(";WB"));
+            Assert.Equal(new[] { "!", "TEER;CH1;0;12.5;-1;" }, device.ReceivedFrames.TakeLast(2));
+            Assert.Contains(";WA", device.Status);
+            var screen = host.Run("screen");
+            Assert.Contains("#BiosensorStartChannel1Button \"STOP CHANNEL 1\"", screen);
+            Assert.Contains("#BiosensorStartChannel2Button \"START CHANNEL 2\"", screen);
+        }
+
+        [Fact]
+        public void StartStopAllCoversBothBiosensors()
+        {
+            using var host = new Host();
+            Connect(host);
+            host.Run("pick BiosensorChannel1Picker Glucose");
+            host.Run("tap 2");
+            Connect(host);
+            host.Run("pick BiosensorChannel2Picker Lactate");
+            var one = DeviceSimulator.Find("Biosensor_01");
+            var two = DeviceSimulator.Find("Biosensor_02");
+
+            host.Run("tap START / STOP ALL");
+            Until(host, () => one.Status.Contains(";GLU;I") && two.Status.Contains(";LAC;CH2;I"));
+            Until(host, () => Line(host, "BiosensorSendButton").Contains("\"STOP\""));
+
+            host.Run("tap START / STOP ALL");
+            Until(host, () => !one.Status.Contains(";W") && !two.Status.Contains(";W"));
+            Assert.Equal("!", one.ReceivedFrames.Last());
+            Assert.Equal("!", two.ReceivedFrames.Last());
+        }
+
+        [Fact]
+        public void SaveDataNeedsTheSdCard()
+        {
+            using var host = new Host();
+            Connect(host);
+            host.Run("tap 2");
+            Connect(host);
+            Until(host, () => host.OnUi(() => MainPage.biosensorVariables[1].sdError));
+            Assert.Contains("alert: \"SD Card Error\"", host.Run("tap SAVE DATA"));
+            host.Run("answer OK");
+            Assert.DoesNotContain(DeviceSimulator.Find("Biosensor_02").ReceivedFrames, f => f.StartsWith("N;1;"));
+
+            host.Run("tap 1");
+            Assert.Equal("", host.Run("tap SAVE DATA"));
+            Until(host, () => DeviceSimulator.Find("Biosensor_01").Status.Contains(";D1;"));
+            Assert.Contains("#BiosensorSdButton \"SAVING DATA...\"", host.Run("screen"));
+        }
+
+        [Fact]
+        public void PlotShowsChannelPointsTemperatureOverlayAndTapFillsTheStatusLine()
+        {
+            using var host = new Host();
+            Connect(host);
+            StartTeerEverySecond(host);
+            host.Run("wait 2.5");
+            host.Run("tap PLOT");
+            Until(host, () => Line(host, "BiosensorCh1PlotView").Contains(" 1 plottables"));
+            host.Run("tap BiosensorTemperatureCheckBox");
+            Until(host, () => Line(host, "BiosensorCh1PlotView").Contains(" 2 plottables"));
+
+            host.Run("tap BiosensorCh1PlotView 400 150");
+            Assert.Matches("#StatusLabel \"Time: 00:00:0\\d  \\|  TEER: (0,99|1,00)\\d\\d\\|Z\\|/\\|Z₀\\|  \\|  Temp: 37,\\d °C\"", host.Run("screen"));
+        }
+    }
+}
