@@ -1,32 +1,14 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Text.RegularExpressions;
 using MauiHost;
 using Plugin.BLE.Simulation;
 using Xunit;
+using static FlowController.Tests.HostSteps;
 
 namespace FlowController.Tests
 {
     public class BiosensorTests
     {
-        // Scans in the current tab and connects list item `item` (after a scan: [4] is the first biosensor not yet connected).
-        static void Connect(Host host, int item = 4)
-        {
-            host.Run("tap SCAN DEVICES");
-            Assert.Equal("", host.Run($"item foundBLEDevicesListView {item}"));
-            Until(host, () => host.Run("screen").Contains("#BiosensorControlPanel"));
-        }
-
-        static void Until(Host host, Func<bool> done, double seconds = 10)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
-                host.Run("wait 0.2");
-            }
-        }
-
         static string Line(Host host, string name) =>
             host.Run("screen").Split('\n').FirstOrDefault(l => l.Contains("#" + name + " ")) ?? "";
 
@@ -42,7 +24,7 @@ namespace FlowController.Tests
         public void TeerPickedShowsItsPanelStartSendsItsFrameAndMeasurementsFollowTheDevice()
         {
             using var host = new Host();
-            Connect(host);
+            Connect(host, 1, "Biosensor_01");
             var device = DeviceSimulator.Find("Biosensor_01");
             Assert.DoesNotContain("#BiosensorCh1TeerPanel", host.Run("screen"));
             StartTeerEverySecond(host);
@@ -71,7 +53,7 @@ namespace FlowController.Tests
         public void StartWithNoModeGivesNoModeSelectedAndSendsNothing()
         {
             using var host = new Host();
-            Connect(host);
+            Connect(host, 1, "Biosensor_01");
             Assert.Contains("alert: \"No mode selected\"", host.Run("tap START"));
             host.Run("answer OK");
             Assert.DoesNotContain(DeviceSimulator.Find("Biosensor_01").ReceivedFrames, f => !f.StartsWith("N;"));
@@ -82,7 +64,7 @@ namespace FlowController.Tests
         public void ChannelTwoStartsAndStopsAloneWhileChannelOneGoesOn()
         {
             using var host = new Host();
-            Connect(host);
+            Connect(host, 1, "Biosensor_01");
             var device = DeviceSimulator.Find("Biosensor_01");
             StartTeerEverySecond(host, "START CHANNEL 1");
             host.Run("pick BiosensorChannel2Picker pH");
@@ -104,10 +86,9 @@ namespace FlowController.Tests
         public void StartStopAllCoversBothBiosensors()
         {
             using var host = new Host();
-            Connect(host);
+            Connect(host, 1, "Biosensor_01");
             host.Run("pick BiosensorChannel1Picker Glucose");
-            host.Run("tap 2");
-            Connect(host);
+            Connect(host, 2, "Biosensor_02");
             host.Run("pick BiosensorChannel2Picker Lactate");
             var one = DeviceSimulator.Find("Biosensor_01");
             var two = DeviceSimulator.Find("Biosensor_02");
@@ -126,9 +107,8 @@ namespace FlowController.Tests
         public void SaveDataNeedsTheSdCard()
         {
             using var host = new Host();
-            Connect(host);
-            host.Run("tap 2");
-            Connect(host);
+            Connect(host, 1, "Biosensor_01");
+            Connect(host, 2, "Biosensor_02");
             Until(host, () => host.OnUi(() => MainPage.biosensorVariables[1].sdError));
             Assert.Contains("alert: \"SD Card Error\"", host.Run("tap SAVE DATA"));
             host.Run("answer OK");
@@ -144,7 +124,7 @@ namespace FlowController.Tests
         public void PlotShowsChannelPointsTemperatureOverlayAndTapFillsTheStatusLine()
         {
             using var host = new Host();
-            Connect(host);
+            Connect(host, 1, "Biosensor_01");
             StartTeerEverySecond(host);
             host.Run("wait 2.5");
             host.Run("tap PLOT");

@@ -3,27 +3,12 @@ using FlowController;
 using MauiHost;
 using Plugin.BLE.Simulation;
 using Xunit;
+using static FlowController.Tests.HostSteps;
 
 namespace FlowController.Tests
 {
     public class ConnectionTests
     {
-        // Scans in tab `tab` and taps the listed device called `name`; returns what the tap printed.
-        internal static string Connect(Host host, int tab, string name)
-        {
-            host.Run($"tap {tab}");
-            host.Run("tap SCAN DEVICES");
-            var screen = host.Run("screen");
-            for (int i = 0; i < 50 && !screen.Contains($"\"{name}\""); i++)
-            {
-                host.Run("wait 0.1");
-                screen = host.Run("screen");
-            }
-            var index = Regex.Match(screen, $@"\[(\d+)\] ""{name}""");
-            Assert.True(index.Success, screen);
-            return host.Run($"item foundBLEDevicesListView {index.Groups[1].Value}");
-        }
-
         [Fact]
         public void ScanListsTheNamedDevicesOnlyAndBluetoothOffGivesAnAlert()
         {

@@ -5,6 +5,7 @@ using MauiHost;
 using Plugin.BLE.Simulation;
 using SkiaSharp;
 using Xunit;
+using static FlowController.Tests.HostSteps;
 
 namespace FlowController.Tests
 {
@@ -29,17 +30,17 @@ namespace FlowController.Tests
         public void StatusFramesReachFlowVoltageButtonsAndBattery()
         {
             using var host = new Host();
-            ConnectionTests.Connect(host, 1, "FlowController_01");
+            Connect(host, 1, "FlowController_01");
             host.Run("tap START");
             host.Run("enter VoltageEntry 30");
             host.Run("tap PURGE");
             host.Run("tap DISCONNECT");
-            ConnectionTests.Connect(host, 1, "FlowController_02");
+            Connect(host, 1, "FlowController_02");
             host.Run("wait 1");
             host.Run("enter VoltageEntry 45");
 
             // Tab 2 has never been told anything: what it shows comes from FlowController_01's status frames.
-            ConnectionTests.Connect(host, 2, "FlowController_01");
+            Connect(host, 2, "FlowController_01");
             var screen = WaitFor(host, s => Regex.IsMatch(s, "#FlowBox \"(59|60)[.\"]"));
             var status = DeviceSimulator.Find("FlowController_01").Status;
             Assert.Matches(@"^V30;.*P1;A0;S100;D0;H1;.*R0;$", status);
@@ -57,7 +58,7 @@ namespace FlowController.Tests
         public void ControlsSendNFramesThatComeBackInTheStatus()
         {
             using var host = new Host();
-            ConnectionTests.Connect(host, 1, "FlowController_01");
+            Connect(host, 1, "FlowController_01");
             var device = DeviceSimulator.Find("FlowController_01");
             host.Run("tap START");
             host.Run("tap REGULATION OFF");
@@ -88,7 +89,7 @@ namespace FlowController.Tests
         public void SaveDataWithoutSdCardGivesTheSdCardErrorAlert()
         {
             using var host = new Host();
-            ConnectionTests.Connect(host, 1, "FlowController_02");
+            Connect(host, 1, "FlowController_02");
             host.Run("wait 1.5");
             int sent = DeviceSimulator.Find("FlowController_02").ReceivedFrames.Count;
 
@@ -103,7 +104,7 @@ namespace FlowController.Tests
         public void PlotShowsFlowAndVoltageTapShowsTheNearestSampleAndScreenshotSavesAPng()
         {
             using var host = new Host();
-            ConnectionTests.Connect(host, 1, "FlowController_01");
+            Connect(host, 1, "FlowController_01");
             host.Run("tap START");
             host.Run("tap REGULATION OFF");
             host.Run("tap PLOT");

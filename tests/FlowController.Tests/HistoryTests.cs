@@ -1,32 +1,15 @@
-using System.Diagnostics;
 using System.Globalization;
 using MauiHost;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Plugin.BLE.Simulation;
 using Xunit;
+using static FlowController.Tests.HostSteps;
 
 namespace FlowController.Tests
 {
     public class HistoryTests
     {
-        static void Connect(Host host, int item, string panel)
-        {
-            host.Run("tap SCAN DEVICES");
-            Assert.Equal("", host.Run($"item foundBLEDevicesListView {item}"));
-            Until(host, () => host.Run("screen").Contains(panel));
-        }
-
-        static void Until(Host host, Func<bool> done, double seconds = 10)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
-                host.Run("wait 0.2");
-            }
-        }
-
         static double Value(string line, string key) =>
             double.Parse(line.Split(';').First(p => p.StartsWith(key)).Substring(key.Length), CultureInfo.InvariantCulture);
 
@@ -51,7 +34,7 @@ namespace FlowController.Tests
         public void FlowControllerLoggedSamplesRecoveredReplaceThePlotData()
         {
             using var host = new Host();
-            Connect(host, 0, "#ControlPanel");
+            Connect(host, 1, "FlowController_01");
             var device = DeviceSimulator.Find("FlowController_01");
             host.Run("tap REGULATION OFF");
             host.Run("tap START");
@@ -84,7 +67,7 @@ namespace FlowController.Tests
         public void BiosensorRecoveredSamplesLandInTheChannelAndTemperatureSeries()
         {
             using var host = new Host();
-            Connect(host, 4, "#BiosensorControlPanel");
+            Connect(host, 1, "Biosensor_01");
             var device = DeviceSimulator.Find("Biosensor_01");
             host.Run("pick BiosensorChannel1Picker TEER");
             host.Run("enter BiosensorCh1TeerIntervalHoursEntry 0");
@@ -117,7 +100,7 @@ namespace FlowController.Tests
         public void RecoverWithoutTheDeviceWifiFailsAndAnEmptyHistoryKeepsThePlot()
         {
             using var host = new Host();
-            Connect(host, 0, "#ControlPanel");
+            Connect(host, 1, "FlowController_01");
             host.Run("tap START");
             host.Run("tap PLOT");
             Assert.Contains("alert: \"Connection Failed\" \"Could not connect to FlowController_01 Wi-Fi", host.Run("tap RECOVER DATA"));

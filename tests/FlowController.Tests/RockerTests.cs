@@ -1,39 +1,15 @@
-using System.Diagnostics;
-using System.Text.RegularExpressions;
 using FlowController;
 using MauiHost;
 using Plugin.BLE.Simulation;
 using Xunit;
+using static FlowController.Tests.HostSteps;
 
 namespace FlowController.Tests
 {
     public class RockerTests
     {
-        static string Run(Host h, params string[] commands) => string.Concat(commands.Select(c => h.Run(c) + "\n"));
-
-        static void Connect(Host h, int tab, string name)
-        {
-            Run(h, "tap " + tab, "tap SCAN DEVICES");
-            var row = Regex.Match(h.Run("screen"), @"\[(\d+)\] """ + name + @"""");
-            Assert.True(row.Success, name + " not listed");
-            Run(h, "item foundBLEDevicesListView " + row.Groups[1].Value);
-            Until(h, () => h.OnUi(() => MainPage.bluetooth[tab - 1].bluetoothConnected && !MainPage.bluetooth[tab - 1].firstCommunication));
-        }
-
-        static void Until(Host h, Func<bool> done, double seconds = 10)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!done())
-            {
-                Assert.True(clock.Elapsed.TotalSeconds < seconds, "timed out");
-                h.Run("wait 0.2");
-            }
-        }
-
         static string[] Rows(Host h, int tab) =>
             h.OnUi(() => MainPage.rockerVariables[tab - 1].SequenceSteps.Select(s => s.BaseText + s.Progress).ToArray());
-
-        static IReadOnlyList<string> Frames(string name) => DeviceSimulator.Find(name).ReceivedFrames;
 
         [Fact]
         public void MoveByAngleAndSpeedShowsLivePositionAndSetZeroTares()

@@ -1,7 +1,7 @@
 using FlowController;
 using MauiHost;
-using Plugin.BLE.Simulation;
 using Xunit;
+using static FlowController.Tests.HostSteps;
 
 namespace FlowController.Tests
 {
@@ -14,36 +14,16 @@ namespace FlowController.Tests
             "Step 10: Loop from Step 2, 2 times",
         };
 
-        static void Until(Host h, Func<bool> condition, double seconds = 10)
+        // Connects and opens the tab's sequence panel.
+        static void Editor(Host h, int tab, string name)
         {
-            var end = DateTime.Now.AddSeconds(seconds);
-            while (!h.OnUi(condition))
-            {
-                Assert.True(DateTime.Now < end, "timed out");
-                Thread.Sleep(100);
-            }
-        }
-
-        static void Connect(Host h, int tab, string name)
-        {
-            h.Run("tap " + tab);
-            h.Run("tap SCAN DEVICES");
-            h.Run("item foundBLEDevicesListView " + h.OnUi(() => MainPage.bluetooth[tab - 1].foundDevices.FindIndex(d => d.Name == name)));
-            Until(h, () => MainPage.bluetooth[tab - 1]._fcCharacteristic != null && !MainPage.bluetooth[tab - 1].firstCommunication);
+            Connect(h, tab, name);
             if (h.OnUi(() => MainPage.flowcontrollerVariables[tab - 1].panelSelected != 2))
                 h.Run("tap SEQUENCE");
         }
 
-        static void Run(Host h, params string[] commands)
-        {
-            foreach (var command in commands)
-                Assert.DoesNotContain("error", h.Run(command));
-        }
-
         static string[] Rows(Host h, int tab) => h.OnUi(() => MainPage.flowcontrollerVariables[tab - 1].SequenceSteps
             .Select(s => s.BaseText.StartsWith("► ") || s.BaseText.StartsWith("  ") ? s.BaseText.Substring(2) : s.BaseText).ToArray());
-
-        static string[] Frames(string device) => DeviceSimulator.Find(device).ReceivedFrames.ToArray();
 
         static void AddEveryKind(Host h) => Run(h, "tap FLOW SP", "enter FlowSetpointValue 80", "tap ADD",
             "tap WAIT TIME", "enter WaitTimeSecondsValue 3", "tap ADD", "tap WAIT VOL", "enter WaitVolumeValue 5", "tap ADD",
@@ -55,7 +35,7 @@ namespace FlowController.Tests
         public void EditorAddsEveryKindInsertsAfterSelectionAndDeletes()
         {
             using var h = new Host();
-            Connect(h, 1, "FlowController_01");
+            Editor(h, 1, "FlowController_01");
             Assert.Contains("alert: \"No Selection\"", h.Run("tap DELETE STEP"));
             h.Run("answer OK");
             AddEveryKind(h);
@@ -86,12 +66,12 @@ namespace FlowController.Tests
         public void ImportCopiesAnotherTabsStepsWithoutRunMarkers()
         {
             using var h = new Host();
-            Connect(h, 2, "FlowController_02");
+            Editor(h, 2, "FlowController_02");
             Assert.Contains("alert: \"No Sequences\"", h.Run("tap IMPORT SEQUENCE"));
             h.Run("answer OK");
-            Connect(h, 1, "FlowController_01");
+            Editor(h, 1, "FlowController_01");
             Run(h, "tap START / STOP", "tap START DEVICE", "tap WAIT TIME", "enter WaitTimeSecondsValue 20", "tap ADD", "tap START SEQUENCE");
-            Until(h, () => MainPage.flowcontrollerVariables[0].SequenceSteps[1].BaseText.StartsWith("► "));
+            Until(h, () => h.OnUi(() => MainPage.flowcontrollerVariables[0].SequenceSteps[1].BaseText.StartsWith("► ")));
 
             h.Run("tap 2");
             Assert.Contains("[Device 1 (2 steps)]", h.Run("tap IMPORT SEQUENCE"));
@@ -105,7 +85,7 @@ namespace FlowController.Tests
         public void StartSendsStepsAndR1MarksRunningStepAndStopSendsR0()
         {
             using var h = new Host();
-            Connect(h, 1, "FlowController_02");
+            Editor(h, 1, "FlowController_02");
             Assert.Contains("alert: \"No Sequence\"", h.Run("tap START SEQUENCE"));
             h.Run("answer OK");
             Run(h, "tap FLOW SP", "enter FlowSetpointValue 80", "tap ADD", "tap START / STOP", "tap START DEVICE",
@@ -115,7 +95,7 @@ namespace FlowController.Tests
             Assert.InRange(Array.IndexOf(frames, "S;FLOW_SP:80|START_DEVICE|WAIT_TIME:8|STOP_DEVICE|"), 0, Array.IndexOf(frames, "R1;") - 1);
 
             var v = MainPage.flowcontrollerVariables[0];
-            Until(h, () => v.SequenceSteps[2].BaseText == "► Step 3: Wait 0h 0min 8s" && v.SequenceSteps[2].Progress.StartsWith(" (00:00:0"));
+            Until(h, () => h.OnUi(() => v.SequenceSteps[2].BaseText == "► Step 3: Wait 0h 0min 8s" && v.SequenceSteps[2].Progress.StartsWith(" (00:00:0")));
             Until(h, () => Math.Abs(v.flow - 80) < 2);
             Assert.Contains("#StartStopSequenceButton \"STOP SEQUENCE\"", h.Run("screen"));
             Assert.Equal(new[] { "  Step 1: Set Flow Setpoint 80 μl/min", "  Step 2: Start Device", "► Step 3: Wait 0h 0min 8s", "  Step 4: Stop Device" },
@@ -123,7 +103,7 @@ namespace FlowController.Tests
 
             h.Run("tap STOP SEQUENCE");
             Assert.Equal("R0;", Frames("FlowController_02").Last());
-            Until(h, () => !v._isSequenceRunning && v.SequenceSteps.All(s => s.BaseText.StartsWith("Step ") && s.Progress == ""));
+            Until(h, () => h.OnUi(() => !v._isSequenceRunning && v.SequenceSteps.All(s => s.BaseText.StartsWith("Step ") && s.Progress == "")));
             Assert.Contains("#StartStopSequenceButton \"START SEQUENCE\"", h.Run("screen"));
         }
 
@@ -131,13 +111,13 @@ namespace FlowController.Tests
         public void SequenceStoredOnDeviceIsFetchedInFreshTab()
         {
             using var h = new Host();
-            Connect(h, 1, "FlowController_01");
+            Editor(h, 1, "FlowController_01");
             AddEveryKind(h);
             h.Run("tap SAVE TO DEVICES");
             Assert.Contains("Sequence saved to 1 device(s)", h.Run("tap SAVE"));
             Run(h, "answer OK", "tap DISCONNECT");
 
-            Connect(h, 2, "FlowController_01");
+            Editor(h, 2, "FlowController_01");
             Assert.Empty(Rows(h, 2));
             Assert.DoesNotContain("alert", h.Run("tap START SEQUENCE"));
             Until(h, () => MainPage.flowcontrollerVariables[1].SequenceSteps.Count == AllKinds.Length);
@@ -151,9 +131,9 @@ namespace FlowController.Tests
         public void SaveAndStartAllSendOnlyToCheckedDevices()
         {
             using var h = new Host();
-            Connect(h, 1, "FlowController_01");
+            Editor(h, 1, "FlowController_01");
             Run(h, "tap START / STOP", "tap START DEVICE", "tap STOP DEVICE");
-            Connect(h, 2, "FlowController_02");
+            Editor(h, 2, "FlowController_02");
             Run(h, "tap IMPORT SEQUENCE", "answer Device 1 (2 steps)", "answer OK");
 
             h.Run("tap SAVE TO DEVICES");
