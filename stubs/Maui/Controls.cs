@@ -47,7 +47,7 @@ namespace Microsoft.Maui.Controls
                 text = value;
                 if (old != value)
                 {
-                    TextChanged?.Invoke(this, new TextChangedEventArgs(old, value));
+                    TextChanged?.Invoke(this, new TextChangedEventArgs(value));
                 }
             }
         }
@@ -160,7 +160,7 @@ namespace Microsoft.Maui.Controls
                 this.value = Math.Clamp(value, Math.Min(minimum, maximum), Math.Max(minimum, maximum));
                 if (old != this.value)
                 {
-                    ValueChanged?.Invoke(this, new ValueChangedEventArgs(old, this.value));
+                    ValueChanged?.Invoke(this, new ValueChangedEventArgs(this.value));
                 }
             }
         }
@@ -209,11 +209,7 @@ namespace Microsoft.Maui.Controls
 
 namespace Microsoft.Maui.Controls.Shapes
 {
-    public abstract class Shape : View, IShape
-    {
-    }
-
-    public sealed class RoundRectangle : Shape
+    public sealed class RoundRectangle : View, IShape
     {
         public CornerRadius CornerRadius { get; set; }
     }

@@ -86,7 +86,6 @@ namespace Microsoft.Maui.Controls
         }
 
         IReadOnlyList<IVisualTreeElement> IVisualTreeElement.GetVisualChildren() => Kids.Cast<IVisualTreeElement>().ToList();
-        IVisualTreeElement IVisualTreeElement.GetVisualParent() => Parent;
     }
 
     public abstract class NavigableElement : Element
@@ -107,7 +106,6 @@ namespace Microsoft.Maui.Controls
 
         public double Width => bounds.Width >= 0 ? bounds.Width : WidthRequest;
         public double Height => bounds.Height >= 0 ? bounds.Height : HeightRequest;
-        public Rect Bounds => bounds;
 
         public bool Focus() => IsFocused = true;
 
@@ -132,30 +130,28 @@ namespace Microsoft.Maui.Controls
     {
     }
 
-    public class GestureRecognizer : Element, IGestureRecognizer
-    {
-    }
-
     public sealed class TappedEventArgs : EventArgs
     {
         readonly Point? position;
 
-        public TappedEventArgs(object parameter) => Parameter = parameter;
-        internal TappedEventArgs(object parameter, Point? position) : this(parameter) => this.position = position;
+        internal TappedEventArgs(object parameter, Point? position)
+        {
+            Parameter = parameter;
+            this.position = position;
+        }
 
         public object Parameter { get; }
 
         public Point? GetPosition(Element relativeTo) => position;
     }
 
-    public sealed class TapGestureRecognizer : GestureRecognizer
+    public sealed class TapGestureRecognizer : Element, IGestureRecognizer
     {
         public object CommandParameter { get; set; }
-        public int NumberOfTapsRequired { get; set; } = 1;
 
         public event EventHandler<TappedEventArgs> Tapped;
 
-        public void SendTapped(View sender, Point? position = null) => Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter, position));
+        public void SendTapped(View sender, Point? position) => Tapped?.Invoke(sender, new TappedEventArgs(CommandParameter, position));
     }
 
     public class View : VisualElement, IView
@@ -179,26 +175,6 @@ namespace Microsoft.Maui.Controls
         protected override void InsertItem(int index, T item)
         {
             base.InsertItem(index, owner.Adopt(default(T), item));
-        }
-
-        protected override void SetItem(int index, T item)
-        {
-            base.SetItem(index, owner.Adopt(this[index], item));
-        }
-
-        protected override void RemoveItem(int index)
-        {
-            owner.Adopt(this[index], default(T));
-            base.RemoveItem(index);
-        }
-
-        protected override void ClearItems()
-        {
-            foreach (var item in this)
-            {
-                owner.Adopt(item, default(T));
-            }
-            base.ClearItems();
         }
     }
 }

@@ -12,8 +12,6 @@ namespace Microsoft.Maui.Devices
         public static DevicePlatform Android { get; } = new DevicePlatform("Android");
         public static DevicePlatform iOS { get; } = new DevicePlatform("iOS");
         public static DevicePlatform WinUI { get; } = new DevicePlatform("WinUI");
-
-        public override string ToString() => name;
     }
 
     public readonly record struct DeviceIdiom
@@ -25,8 +23,6 @@ namespace Microsoft.Maui.Devices
         public static DeviceIdiom Phone { get; } = new DeviceIdiom("Phone");
         public static DeviceIdiom Tablet { get; } = new DeviceIdiom("Tablet");
         public static DeviceIdiom Desktop { get; } = new DeviceIdiom("Desktop");
-
-        public override string ToString() => name;
     }
 
     public static class DeviceInfo
@@ -108,7 +104,7 @@ namespace Microsoft.Maui.Storage
 
 namespace Microsoft.Maui.ApplicationModel
 {
-    public enum PermissionStatus { Unknown, Denied, Disabled, Granted, Restricted, Limited }
+    public enum PermissionStatus { Granted }
 
     public static class Permissions
     {
@@ -171,7 +167,6 @@ namespace Microsoft.Maui.Dispatching
     {
         TimeSpan Interval { get; set; }
         bool IsRepeating { get; set; }
-        bool IsRunning { get; }
         event EventHandler Tick;
         void Start();
         void Stop();

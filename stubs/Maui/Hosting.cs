@@ -24,7 +24,7 @@ namespace Microsoft.Maui.Hosting
 
         internal MauiApp(MauiAppBuilder builder) => this.builder = builder;
 
-        public static MauiAppBuilder CreateBuilder(bool useDefaults = true) => new MauiAppBuilder();
+        public static MauiAppBuilder CreateBuilder() => new MauiAppBuilder();
 
         public IServiceProvider Services => this;
 

@@ -13,12 +13,8 @@ namespace Microsoft.Maui.Controls
         public object CreateContent() => loadTemplate?.Invoke();
     }
 
-    public abstract class Cell : Element
-    {
-    }
-
     [ContentProperty(nameof(View))]
-    public class ViewCell : Cell
+    public class ViewCell : Element
     {
         View view;
 
@@ -64,8 +60,6 @@ namespace Microsoft.Maui.Controls
                 Rebuild();
             }
         }
-
-        internal IReadOnlyList<Element> ItemElements => itemElements;
 
         internal override IEnumerable<Element> Kids => itemElements;
 
@@ -137,19 +131,18 @@ namespace Microsoft.Maui.Controls
                     return;
                 }
                 selectedItem = value;
-                var index = value == null ? -1 : ItemElements.ToList().FindIndex(e => Equals(e.BindingContext, value));
-                ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(value, index));
+                ItemSelected?.Invoke(this, new SelectedItemChangedEventArgs(value));
             }
         }
 
         public event EventHandler<SelectedItemChangedEventArgs> ItemSelected;
         public event EventHandler<ItemTappedEventArgs> ItemTapped;
 
-        public void NotifyRowTapped(int index, Cell cell = null)
+        public void NotifyRowTapped(int index)
         {
             var item = ItemAt(index);
             SelectedItem = item;
-            ItemTapped?.Invoke(this, new ItemTappedEventArgs(null, item, index));
+            ItemTapped?.Invoke(this, new ItemTappedEventArgs(item));
         }
     }
 

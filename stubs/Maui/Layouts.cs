@@ -1,11 +1,10 @@
 // Stand-in for .NET MAUI (Microsoft.Maui.Controls): headless layouts (Grid, stacks) and single-content views (Border, ScrollView).
-using System.Collections;
 using Microsoft.Maui.Graphics;
 
 namespace Microsoft.Maui.Controls
 {
     [ContentProperty(nameof(Children))]
-    public abstract class Layout : View, IEnumerable<IView>
+    public abstract class Layout : View
     {
         protected Layout() => Children = new ElementList<IView>(this);
 
@@ -14,24 +13,19 @@ namespace Microsoft.Maui.Controls
 
         public void Add(IView child) => Children.Add(child);
 
-        public IEnumerator<IView> GetEnumerator() => Children.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-
         internal override IEnumerable<Element> Kids => Children.OfType<Element>();
     }
 
     public sealed class RowDefinition
     {
-        public RowDefinition() { }
         public RowDefinition(GridLength height) => Height = height;
-        public GridLength Height { get; set; } = GridLength.Star;
+        public GridLength Height { get; set; }
     }
 
     public sealed class ColumnDefinition
     {
-        public ColumnDefinition() { }
         public ColumnDefinition(GridLength width) => Width = width;
-        public GridLength Width { get; set; } = GridLength.Star;
+        public GridLength Width { get; set; }
     }
 
     public sealed class RowDefinitionCollection : List<RowDefinition>
@@ -55,7 +49,6 @@ namespace Microsoft.Maui.Controls
 
         public static void SetRow(BindableObject bindable, int value) => bindable.Attached["Grid.Row"] = value;
         public static void SetColumn(BindableObject bindable, int value) => bindable.Attached["Grid.Column"] = value;
-        public static void SetRowSpan(BindableObject bindable, int value) => bindable.Attached["Grid.RowSpan"] = value;
         public static void SetColumnSpan(BindableObject bindable, int value) => bindable.Attached["Grid.ColumnSpan"] = value;
     }
 

@@ -8,9 +8,7 @@ namespace Microsoft.Maui.Controls
     {
         IReadOnlyList<Page> ModalStack { get; }
         Task PushModalAsync(Page page);
-        Task PushModalAsync(Page page, bool animated);
         Task<Page> PopModalAsync();
-        Task<Page> PopModalAsync(bool animated);
     }
 
     public class Page : VisualElement
@@ -79,9 +77,7 @@ namespace Microsoft.Maui.Controls
             }
         }
 
-        public Task PushModalAsync(Page page) => PushModalAsync(page, true);
-
-        public Task PushModalAsync(Page page, bool animated)
+        public Task PushModalAsync(Page page)
         {
             lock (stack)
             {
@@ -90,9 +86,7 @@ namespace Microsoft.Maui.Controls
             return Task.CompletedTask;
         }
 
-        public Task<Page> PopModalAsync() => PopModalAsync(true);
-
-        public Task<Page> PopModalAsync(bool animated)
+        public Task<Page> PopModalAsync()
         {
             Page page;
             lock (stack)
@@ -111,10 +105,6 @@ namespace Microsoft.Maui.Controls
     public class Application : Element, IApplication
     {
         Page mainPage;
-
-        public Application() => Current = this;
-
-        public static Application Current { get; set; }
 
         public Page MainPage
         {

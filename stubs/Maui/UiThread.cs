@@ -5,7 +5,7 @@ using Microsoft.Maui.Dispatching;
 
 namespace Microsoft.Maui.Headless
 {
-    public sealed class UiThread : SynchronizationContext, IDisposable
+    public sealed class UiThread : SynchronizationContext
     {
         static readonly AsyncLocal<bool> userInput = new AsyncLocal<bool>();
         readonly Queue<(SendOrPostCallback callback, object state, ExecutionContext context)> queue = new();
@@ -24,7 +24,6 @@ namespace Microsoft.Maui.Headless
             {
                 Page.Modal.PopModalAsync();
             }
-            Application.Current = null;
             Storage.Preferences.Clear();
             Current = this;
             Dispatcher = new Dispatcher(this);

@@ -13,13 +13,11 @@ namespace Plugin.BLE
 
 namespace Plugin.BLE.Abstractions
 {
-    public enum BluetoothState { Unknown, Unavailable, Unauthorized, TurningOn, On, TurningOff, Off }
-
-    public enum ConnectionParameterSet { None, Balanced, ThroughputOptimized, PowerOptimized }
+    public enum ConnectionParameterSet { None }
 
     public struct ConnectParameters
     {
-        public ConnectParameters(bool autoConnect = false, bool forceBleTransport = false, ConnectionParameterSet connectionParameterSet = ConnectionParameterSet.None)
+        public ConnectParameters(bool autoConnect, bool forceBleTransport, ConnectionParameterSet connectionParameterSet)
         {
             // The simulated link has no transport or connection-interval choices to make.
         }
@@ -28,11 +26,10 @@ namespace Plugin.BLE.Abstractions
 
 namespace Plugin.BLE.Abstractions.Contracts
 {
-    public enum ScanMode { Passive, LowPower, Balanced, LowLatency }
+    public enum ScanMode { LowPower, LowLatency }
 
     public interface IBluetoothLE
     {
-        BluetoothState State { get; }
         bool IsAvailable { get; }
         bool IsOn { get; }
         IAdapter Adapter { get; }
@@ -45,10 +42,10 @@ namespace Plugin.BLE.Abstractions.Contracts
         int ScanTimeout { get; set; }
         ScanMode ScanMode { get; set; }
         IReadOnlyList<IDevice> ConnectedDevices { get; }
-        Task StartScanningForDevicesAsync(CancellationToken cancellationToken = default);
+        Task StartScanningForDevicesAsync();
         Task StopScanningForDevicesAsync();
-        Task ConnectToDeviceAsync(IDevice device, ConnectParameters connectParameters = default, CancellationToken cancellationToken = default);
-        Task<IDevice> ConnectToKnownDeviceAsync(Guid deviceGuid, ConnectParameters connectParameters = default, CancellationToken cancellationToken = default);
+        Task ConnectToDeviceAsync(IDevice device, ConnectParameters connectParameters);
+        Task<IDevice> ConnectToKnownDeviceAsync(Guid deviceGuid, ConnectParameters connectParameters);
         Task DisconnectDeviceAsync(IDevice device);
     }
 
@@ -56,14 +53,14 @@ namespace Plugin.BLE.Abstractions.Contracts
     {
         Guid Id { get; }
         string Name { get; }
-        Task<IReadOnlyList<IService>> GetServicesAsync(CancellationToken cancellationToken = default);
-        Task<int> RequestMtuAsync(int requestValue, CancellationToken cancellationToken = default);
+        Task<IReadOnlyList<IService>> GetServicesAsync();
+        Task<int> RequestMtuAsync(int requestValue);
     }
 
     public interface IService
     {
         Guid Id { get; }
-        Task<IReadOnlyList<ICharacteristic>> GetCharacteristicsAsync(CancellationToken cancellationToken = default);
+        Task<IReadOnlyList<ICharacteristic>> GetCharacteristicsAsync();
     }
 
     public interface ICharacteristic
@@ -74,9 +71,9 @@ namespace Plugin.BLE.Abstractions.Contracts
         bool CanRead { get; }
         bool CanWrite { get; }
         bool CanUpdate { get; }
-        Task<(byte[] data, int resultCode)> ReadAsync(CancellationToken cancellationToken = default);
-        Task<int> WriteAsync(byte[] data, CancellationToken cancellationToken = default);
-        Task StartUpdatesAsync(CancellationToken cancellationToken = default);
+        Task<(byte[] data, int resultCode)> ReadAsync();
+        Task<int> WriteAsync(byte[] data);
+        Task StartUpdatesAsync();
     }
 }
 

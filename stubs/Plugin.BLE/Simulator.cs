@@ -154,7 +154,6 @@ namespace Plugin.BLE.Simulation
 
         public event EventHandler<DeviceEventArgs> DeviceDiscovered;
 
-        public BluetoothState State => IsOn ? BluetoothState.On : BluetoothState.Off;
         public bool IsAvailable => true;
         public bool IsOn => DeviceSimulator.BluetoothOn;
         public IAdapter Adapter => this;
@@ -164,13 +163,13 @@ namespace Plugin.BLE.Simulation
         public IReadOnlyList<IDevice> ConnectedDevices => DeviceSimulator.Devices.Where(d => d.IsConnected).ToArray();
 
         // Every device in range advertises once, a connected one not at all; the scan then ends instead of idling to its timeout.
-        public async Task StartScanningForDevicesAsync(CancellationToken cancellationToken = default)
+        public async Task StartScanningForDevicesAsync()
         {
             if (!IsOn)
                 throw new InvalidOperationException("Bluetooth is off.");
             if (IsScanning)
                 return;
-            scan = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            scan = new CancellationTokenSource();
             scan.CancelAfter(ScanTimeout);
             IsScanning = true;
             try
@@ -196,21 +195,21 @@ namespace Plugin.BLE.Simulation
             return Task.CompletedTask;
         }
 
-        public async Task ConnectToDeviceAsync(IDevice device, ConnectParameters connectParameters = default, CancellationToken cancellationToken = default)
+        public async Task ConnectToDeviceAsync(IDevice device, ConnectParameters connectParameters)
         {
             if (device is not SimulatedDevice simulated)
                 throw new ArgumentException("Not a device of this adapter.", nameof(device));
             if (!IsOn)
                 throw new InvalidOperationException("Bluetooth is off.");
-            await Task.Delay(150, cancellationToken);
+            await Task.Delay(150);
             simulated.Connect();
         }
 
-        public async Task<IDevice> ConnectToKnownDeviceAsync(Guid deviceGuid, ConnectParameters connectParameters = default, CancellationToken cancellationToken = default)
+        public async Task<IDevice> ConnectToKnownDeviceAsync(Guid deviceGuid, ConnectParameters connectParameters)
         {
             var device = DeviceSimulator.Devices.FirstOrDefault(d => d.Id == deviceGuid)
                 ?? throw new InvalidOperationException("No device with id " + deviceGuid + " in range.");
-            await ConnectToDeviceAsync(device, connectParameters, cancellationToken);
+            await ConnectToDeviceAsync(device, connectParameters);
             return device;
         }
 
@@ -229,7 +228,7 @@ namespace Plugin.BLE.Simulation
 
         public Guid Id { get; } = Guid.Parse("4fafc201-1fb5-459e-8fcc-c5c9c331914b");
 
-        public Task<IReadOnlyList<ICharacteristic>> GetCharacteristicsAsync(CancellationToken cancellationToken = default) =>
+        public Task<IReadOnlyList<ICharacteristic>> GetCharacteristicsAsync() =>
             Task.FromResult<IReadOnlyList<ICharacteristic>>(new[] { characteristic });
     }
 
@@ -253,19 +252,19 @@ namespace Plugin.BLE.Simulation
         public bool CanUpdate { get; }
         internal bool Updating { get; private set; }
 
-        public Task<(byte[] data, int resultCode)> ReadAsync(CancellationToken cancellationToken = default)
+        public Task<(byte[] data, int resultCode)> ReadAsync()
         {
             Value = device.Read(this);
             return Task.FromResult((Value, 0));
         }
 
-        public Task<int> WriteAsync(byte[] data, CancellationToken cancellationToken = default)
+        public Task<int> WriteAsync(byte[] data)
         {
             device.Write(this, data);
             return Task.FromResult(0);
         }
 
-        public Task StartUpdatesAsync(CancellationToken cancellationToken = default)
+        public Task StartUpdatesAsync()
         {
             if (!CanUpdate)
                 throw new InvalidOperationException("Characteristic does not notify.");
@@ -335,7 +334,7 @@ namespace Plugin.BLE.Simulation
         protected virtual string HistoryHeader => "";
         protected DateTime Clock => origin.AddSeconds(Time);
 
-        public Task<IReadOnlyList<IService>> GetServicesAsync(CancellationToken cancellationToken = default)
+        public Task<IReadOnlyList<IService>> GetServicesAsync()
         {
             lock (gate)
             {
@@ -345,7 +344,7 @@ namespace Plugin.BLE.Simulation
             }
         }
 
-        public Task<int> RequestMtuAsync(int requestValue, CancellationToken cancellationToken = default) =>
+        public Task<int> RequestMtuAsync(int requestValue) =>
             Task.FromResult(Math.Clamp(requestValue, 23, 517));
 
         internal void Connect()
