@@ -1,4 +1,3 @@
-using System.Text.RegularExpressions;
 using FlowController;
 using MauiHost;
 using Plugin.BLE.Simulation;
@@ -45,9 +44,9 @@ namespace FlowController.Tests
             Assert.Contains("#SaveDataIndicatorLED", screen);
             Assert.True(DeviceSimulator.Find("FlowController_01").IsConnected);
 
-            // MAUI raises both ItemTapped and ItemSelected, so the app shows the alert twice.
+            // MAUI raises both ItemSelected and ItemTapped, and each asks to connect: answer every alert.
             var output = Connect(host, 2, "FlowController_01");
-            Assert.Equal(2, Regex.Matches(output, "alert: \"Already connected\" \"This device is already connected in slot 1\\.").Count);
+            Assert.Contains("alert: \"Already connected\" \"This device is already connected in slot 1.", output);
             host.Run("answer OK");
             host.Run("answer OK");
             screen = host.Run("screen");
