@@ -15,7 +15,7 @@ namespace MauiHost
         {
             var rest = line;
             var command = Host.Word(ref rest).ToLowerInvariant();
-            if (command is "tap" or "enter" or "pick" or "slide" or "item" or "check" && Alert.Open.Count > 0)
+            if (command is "tap" or "enter" or "pick" or "slide" or "item" or "check" or "drag" && Alert.Open.Count > 0)
             {
                 throw new CommandException($"an alert is open, answer it first: {Screen.Describe(Alert.Open[0])}");
             }
@@ -77,6 +77,22 @@ namespace MauiHost
                     plot.SavePng(path);
                     return $"saved {Screen.Id(plot)} ({plot.PixelWidth}x{plot.PixelHeight}) to {path}";
                 }
+                case "drag":
+                {
+                    var plot = Named<MauiPlot>(host, Host.Word(ref rest));
+                    Usable(plot);
+                    var p = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(w => (float)Host.Number(w)).ToArray();
+                    if (p.Length != 4)
+                    {
+                        throw new CommandException("drag NAME X1 Y1 X2 Y2");
+                    }
+                    // As ScottPlot.Maui hands pointer input on: pressed, moved, released, each to the plot's UserInputProcessor.
+                    plot.UserInputProcessor.Process(new ScottPlot.Interactivity.UserActions.RightMouseDown(new ScottPlot.Pixel(p[0], p[1])));
+                    plot.UserInputProcessor.Process(new ScottPlot.Interactivity.UserActions.MouseMove(new ScottPlot.Pixel(p[2], p[3])));
+                    plot.UserInputProcessor.Process(new ScottPlot.Interactivity.UserActions.RightMouseUp(new ScottPlot.Pixel(p[2], p[3])));
+                    plot.Refresh();
+                    return "";
+                }
                 case "wifi":
                 {
                     var name = Unquote(rest);
@@ -93,7 +109,7 @@ namespace MauiHost
                 case "wait":
                     throw new CommandException("wait SECONDS");
                 default:
-                    throw new CommandException($"unknown command \"{command}\" (screen, tap, enter, pick, slide, item, check, answer, plot, wifi, bluetooth, wait)");
+                    throw new CommandException($"unknown command \"{command}\" (screen, tap, enter, pick, slide, item, check, answer, plot, drag, wifi, bluetooth, wait)");
             }
         }
 

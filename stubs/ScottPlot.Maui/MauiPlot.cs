@@ -13,6 +13,7 @@ namespace ScottPlot.Maui
         public MauiPlot()
         {
             UserInputProcessor = new UserInputProcessor(this);
+            Multiplot = new Multiplot(Plot);
         }
 
         public Plot Plot { get; private set; } = new Plot();
@@ -26,7 +27,7 @@ namespace ScottPlot.Maui
         public int PixelHeight => Height > 0 ? (int)Height : DefaultHeight;
 
         // Renders the plot at the view's size, as drawing it on screen would, so that pixel/coordinate conversions match it.
-        public void Refresh() => Plot.RenderInMemory(PixelWidth, PixelHeight);
+        public void Refresh() => Multiplot.Render(PixelWidth, PixelHeight);
 
         public void SavePng(string path) => Plot.SavePng(path, PixelWidth, PixelHeight);
 
@@ -36,6 +37,7 @@ namespace ScottPlot.Maui
         {
             var old = Plot;
             Plot = plot;
+            Multiplot.Reset(plot);
             old?.Dispose();
         }
 

@@ -121,6 +121,24 @@ namespace FlowController.Tests
         }
 
         [Fact]
+        public void RightDragZoomsAChannelPlotShowsZoomOnItsZoomButtonAndLeavesRecoverData()
+        {
+            using var host = new Host();
+            Connect(host, 1, "Biosensor_01");
+            StartTeerEverySecond(host);
+            host.Run("tap PLOT");
+            Until(host, () => Regex.IsMatch(Line(host, "BiosensorCh1PlotView"), @"x 0\.\.[5-9]\."));
+            Run(host, "drag BiosensorCh1PlotView 250 60 550 240");
+            Until(host, () => Line(host, "ResetBiosensorCh1ZoomButton").Contains("\"🔍 ZOOM\""));
+            Assert.DoesNotContain(" x 0..", Line(host, "BiosensorCh1PlotView"));
+            Assert.Contains("\"RECOVER DATA\"", Line(host, "BiosensorCh1RecoverDataButton"));
+
+            host.Run("tap ResetBiosensorCh1ZoomButton");
+            Assert.Contains("\"🔄 AUTO\"", Line(host, "ResetBiosensorCh1ZoomButton"));
+            Assert.Contains(" x 0..", Line(host, "BiosensorCh1PlotView"));
+        }
+
+        [Fact]
         public void PlotShowsChannelPointsTemperatureOverlayAndTapFillsTheStatusLine()
         {
             using var host = new Host();

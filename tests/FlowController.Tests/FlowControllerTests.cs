@@ -101,6 +101,26 @@ namespace FlowController.Tests
         }
 
         [Fact]
+        public void RightDragZoomsTheFlowPlotTheZoomHoldsAndAutoShowsTheWholeTraceAgain()
+        {
+            using var host = new Host();
+            Connect(host, 1, "FlowController_01");
+            host.Run("tap START");
+            host.Run("tap PLOT");
+            var before = Regex.Match(WaitFor(host, s => Regex.IsMatch(s, @"#FlowPlotView [^\n]* x 0\.\.[5-9]\.")), @"#FlowPlotView [^\n]* x 0\.\.([\d.]+),");
+            Run(host, "drag FlowPlotView 250 60 550 240");
+            var zoomed = Regex.Match(host.Run("screen"), @"#FlowPlotView [^\n]*?(x [\d.]+\.\.[\d.]+, y [\d.]+\.\.[\d.]+)").Groups[1].Value;
+            Assert.DoesNotMatch(@"^x 0\.\.", zoomed);
+            host.Run("wait 2");
+            Assert.Contains("#FlowPlotView 800x300, 1 plottables, " + zoomed, host.Run("screen"));
+
+            host.Run("tap ResetFlowZoomButton");
+            var whole = Regex.Match(host.Run("screen"), @"#FlowPlotView [^\n]* x 0\.\.([\d.]+),");
+            Assert.True(whole.Success);
+            Assert.True(double.Parse(whole.Groups[1].Value, CultureInfo.InvariantCulture) >= double.Parse(before.Groups[1].Value, CultureInfo.InvariantCulture) + 2);
+        }
+
+        [Fact]
         public void PlotShowsFlowAndVoltageTapShowsTheNearestSampleAndScreenshotSavesAPng()
         {
             using var host = new Host();

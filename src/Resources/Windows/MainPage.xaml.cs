@@ -125,7 +125,7 @@ public partial class MainPage : ContentPage
                         v._storedCh1XMax = currentLimits.Right;
                         v._storedCh1YMin = currentLimits.Bottom;
                         v._storedCh1YMax = currentLimits.Top;
-                        MainThread.BeginInvokeOnMainThread(() => UpdateZoomButtonVisual(BiosensorCh1RecoverDataButton, true));
+                        MainThread.BeginInvokeOnMainThread(() => UpdateZoomButtonVisual(ResetBiosensorCh1ZoomButton, false));
                     }
                 }
                 catch { }
@@ -198,7 +198,7 @@ public partial class MainPage : ContentPage
                         v._storedCh2XMax = currentLimits.Right;
                         v._storedCh2YMin = currentLimits.Bottom;
                         v._storedCh2YMax = currentLimits.Top;
-                        MainThread.BeginInvokeOnMainThread(() => UpdateZoomButtonVisual(BiosensorCh2RecoverDataButton, true));
+                        MainThread.BeginInvokeOnMainThread(() => UpdateZoomButtonVisual(ResetBiosensorCh2ZoomButton, false));
                     }
                 }
                 catch { }
