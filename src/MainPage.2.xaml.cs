@@ -187,7 +187,8 @@ namespace FlowController
                                     var.sdError = v.Substring(1) == "1";
                             }
 
-                            var.voltageStr = var.voltage.ToString();
+                            if (!var.changedState)
+                                var.voltageStr = var.voltage.ToString();
                         }
 
                         // =========================================================
@@ -590,9 +591,10 @@ namespace FlowController
                     File.Delete(localFilePath);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
                 // History download background error (timeout, session closed by device, etc.)
+                MainThread.BeginInvokeOnMainThread(() => DisplayAlert("Recovery Failed", "Could not download the history: " + ex.Message, "OK"));
             }
             finally
             {

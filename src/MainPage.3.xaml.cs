@@ -200,10 +200,11 @@ namespace FlowController
             };
 
             TaskCompletionSource<List<int>> tcs = new TaskCompletionSource<List<int>>();
+            selectionPage.Disappearing += (s, e) => tcs.TrySetResult(null);
 
             btnCancel.Clicked += (s, e) =>
             {
-                tcs.SetResult(null);
+                if (!tcs.TrySetResult(null)) return;
                 Navigation.PopModalAsync();
             };
 
@@ -213,7 +214,7 @@ namespace FlowController
                     .Where(item => item.checkbox.IsChecked)
                     .Select(item => item.deviceIndex)
                     .ToList();
-                tcs.SetResult(selectedDevices);
+                if (!tcs.TrySetResult(selectedDevices)) return;
                 Navigation.PopModalAsync();
             };
 
@@ -421,10 +422,11 @@ namespace FlowController
 
             // Navigation
             TaskCompletionSource<List<int>> tcs = new TaskCompletionSource<List<int>>();
+            selectionPage.Disappearing += (s, e) => tcs.TrySetResult(null);
 
             btnCancel.Clicked += (s, e) =>
             {
-                tcs.SetResult(null);
+                if (!tcs.TrySetResult(null)) return;
                 Navigation.PopModalAsync();
             };
 
@@ -434,7 +436,7 @@ namespace FlowController
                     .Where(item => item.checkbox.IsChecked)
                     .Select(item => item.deviceIndex)
                     .ToList();
-                tcs.SetResult(selectedDevices);
+                if (!tcs.TrySetResult(selectedDevices)) return;
                 Navigation.PopModalAsync();
             };
 

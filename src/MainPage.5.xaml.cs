@@ -143,6 +143,7 @@ namespace FlowController
 
             // Start sequences for selected devices only
             int startedCount = 0;
+            var failedDevices = new List<int>();
             foreach (int i in selectedDevices)
             {
                 var ble = bluetooth[i];
@@ -181,11 +182,13 @@ namespace FlowController
                 }
                 catch (Exception)
                 {
+                    failedDevices.Add(i);
                 }
             }
 
-            var deviceList = string.Join(", ", selectedDevices.Select(i => $"Device {i + 1}"));
-            await DisplayAlert("Success", $"Started {startedCount} sequence{(startedCount > 1 ? "s" : "")} on:\n{deviceList}", "OK");
+            var deviceList = string.Join(", ", selectedDevices.Except(failedDevices).Select(i => $"Device {i + 1}"));
+            var failedList = failedDevices.Count > 0 ? "\nFailed on: " + string.Join(", ", failedDevices.Select(i => $"Device {i + 1}")) : "";
+            await DisplayAlert("Success", $"Started {startedCount} sequence{(startedCount > 1 ? "s" : "")} on:\n{deviceList}{failedList}", "OK");
         }
         private async void OnSaveSequenceToDevice_Clicked(object sender, EventArgs e)
         {
@@ -222,6 +225,7 @@ namespace FlowController
 
             // Save sequence to all selected devices
             int savedCount = 0;
+            var failedDevices = new List<int>();
             foreach (int deviceIdx in selectedDevices)
             {
                 try
@@ -239,11 +243,13 @@ namespace FlowController
                 }
                 catch (Exception)
                 {
+                    failedDevices.Add(deviceIdx);
                 }
             }
 
-            var deviceList = string.Join(", ", selectedDevices.Select(i => $"Device {i + 1}"));
-            await DisplayAlert("Success", $"Sequence saved to {savedCount} device(s):\n{deviceList}", "OK");
+            var deviceList = string.Join(", ", selectedDevices.Except(failedDevices).Select(i => $"Device {i + 1}"));
+            var failedList = failedDevices.Count > 0 ? "\nFailed on: " + string.Join(", ", failedDevices.Select(i => $"Device {i + 1}")) : "";
+            await DisplayAlert("Success", $"Sequence saved to {savedCount} device(s):\n{deviceList}{failedList}", "OK");
         }
         /// <summary>
         /// Handles the saveDataButton click for a biosensor device.

@@ -28,6 +28,7 @@ namespace FlowController
             if (_isConnecting || passedDevice == null)
                 return;
             _isConnecting = true;
+            int deviceIdx = currentDevice;
 
             Guid targetDeviceId = passedDevice.Id;
             string targetName = passedDevice.Name ?? "Unknown device";
@@ -119,6 +120,19 @@ namespace FlowController
                                 PlotButton.Text = "PLOT";
                             }
                         }
+                        else if (bluetooth[currentDevice].deviceType == 2)
+                        {
+                            TitleLabel.Text = "ROCKER";
+                            ProgramButton.IsVisible = true;
+                            Grid.SetColumn(PlotButtonContainer, 2);
+                            Grid.SetColumnSpan(PlotButtonContainer, 1);
+                            SetPlotNavigationVisible(false);
+                            Grid.SetColumnSpan(ProgramButton, 3);
+                            HideAllMainPanels();
+                            RockerControlPanel.IsVisible = rockerVariables[currentDevice].panelSelected == 0;
+                            RockerSequencePanel.IsVisible = rockerVariables[currentDevice].panelSelected == 2;
+                            ProgramButton.Text = rockerVariables[currentDevice].panelSelected == 2 ? "HOME" : "SEQUENCE";
+                        }
                     });
 
 
@@ -166,11 +180,11 @@ namespace FlowController
                 Guid targetServiceId = Guid.Parse("4fafc201-1fb5-459e-8fcc-c5c9c331914b");
                 dcService = services.FirstOrDefault(s => s.Id == targetServiceId) ?? dcService;
 
-                bluetooth[currentDevice].bleName = activeDevice.Name ?? targetName;
-                bluetooth[currentDevice].connectedDevice = activeDevice;
-                bluetooth[currentDevice].bluetoothConnected = true;
-                bluetooth[currentDevice]._dcService = dcService;
-                bluetooth[currentDevice].deviceType = -1;
+                bluetooth[deviceIdx].bleName = activeDevice.Name ?? targetName;
+                bluetooth[deviceIdx].connectedDevice = activeDevice;
+                bluetooth[deviceIdx].bluetoothConnected = true;
+                bluetooth[deviceIdx]._dcService = dcService;
+                bluetooth[deviceIdx].deviceType = -1;
 
                 if (dcService != null)
                 {
@@ -184,19 +198,19 @@ namespace FlowController
                     selectedChar = characteristics.FirstOrDefault(c => c.Id == flowcontrollerCharId);
                     if (selectedChar != null)
                     {
-                        bluetooth[currentDevice]._fcCharacteristic = selectedChar;
-                        bluetooth[currentDevice].deviceType = 0;
+                        bluetooth[deviceIdx]._fcCharacteristic = selectedChar;
+                        bluetooth[deviceIdx].deviceType = 0;
                     }
                     else
                     {
                         selectedChar = characteristics.FirstOrDefault(c => c.Id == biosensorCharId);
                         if (selectedChar != null)
                         {
-                            bluetooth[currentDevice]._bsCharacteristic = selectedChar;
-                            bluetooth[currentDevice].deviceType = 1;
+                            bluetooth[deviceIdx]._bsCharacteristic = selectedChar;
+                            bluetooth[deviceIdx].deviceType = 1;
                             try { await activeDevice.RequestMtuAsync(512); } catch { }
 
-                            SubscribeToBiosensorNotificationsAsync(bluetooth[currentDevice], currentDevice);
+                            SubscribeToBiosensorNotificationsAsync(bluetooth[deviceIdx], deviceIdx);
 
 
                         }
@@ -205,8 +219,8 @@ namespace FlowController
                             selectedChar = characteristics.FirstOrDefault(c => c.Id == rockerCharId);
                             if (selectedChar != null)
                             {
-                                bluetooth[currentDevice]._rcCharacteristic = selectedChar;
-                                bluetooth[currentDevice].deviceType = 2;
+                                bluetooth[deviceIdx]._rcCharacteristic = selectedChar;
+                                bluetooth[deviceIdx].deviceType = 2;
                             }
                         }
                     }
@@ -214,8 +228,8 @@ namespace FlowController
                     if (selectedChar == null)
                     {
                         selectedChar = characteristics.FirstOrDefault();
-                        bluetooth[currentDevice]._fcCharacteristic = selectedChar;
-                        bluetooth[currentDevice].deviceType = 0;
+                        bluetooth[deviceIdx]._fcCharacteristic = selectedChar;
+                        bluetooth[deviceIdx].deviceType = 0;
                     }
                 }
 
@@ -224,6 +238,7 @@ namespace FlowController
 
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
+                    if (deviceIdx != currentDevice) return;
                     InitializePlots();
                     InitializeBiosensorPlots();
 
@@ -364,9 +379,10 @@ namespace FlowController
             }
             catch (Exception ex)
             {
-                bluetooth[currentDevice].connectedDevice = null;
-                bluetooth[currentDevice].bluetoothConnected = false;
-                bluetooth[currentDevice].deviceType = -1;
+                try { await _bluetoothAdapter.DisconnectDeviceAsync(bluetooth[deviceIdx].connectedDevice ?? passedDevice); } catch { }
+                bluetooth[deviceIdx].connectedDevice = null;
+                bluetooth[deviceIdx].bluetoothConnected = false;
+                bluetooth[deviceIdx].deviceType = -1;
 
 
                 MainThread.BeginInvokeOnMainThread(() =>

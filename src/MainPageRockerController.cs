@@ -249,7 +249,7 @@ namespace FlowController
                                 {
                                     MainThread.BeginInvokeOnMainThread(() =>
                                     {
-                                        StartStopSequenceButton.Text = "STOP SEQUENCE";
+                                        RockerStartStopSequenceButton.Text = "STOP SEQUENCE";
                                         UpdateLEDs();
                                     });
                                 }

@@ -755,7 +755,10 @@ public partial class MainPage : ContentPage
                     byte[] stopSeqData = Encoding.UTF8.GetBytes("R0;");
                     await ble._fcCharacteristic.WriteAsync(stopSeqData);
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    await DisplayAlert("Error", "Failed to stop sequence on device", "OK");
+                }
             }
         }
         else

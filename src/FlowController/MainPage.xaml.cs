@@ -29,8 +29,9 @@ public partial class MainPage : ContentPage
         var diw = mainDisplayInfo.Width / mainDisplayInfo.Density;
         var dih = mainDisplayInfo.Height / mainDisplayInfo.Density;
 
-        double currentHeight = Math.Max(diw, dih);
-        double currentWidth = Math.Min(diw, dih);
+        // The size thresholds below are physical pixels
+        double currentHeight = Math.Max(mainDisplayInfo.Width, mainDisplayInfo.Height);
+        double currentWidth = Math.Min(mainDisplayInfo.Width, mainDisplayInfo.Height);
         bool isLandscape = diw > dih;
 
         // --- ANDROID LOGIC ---

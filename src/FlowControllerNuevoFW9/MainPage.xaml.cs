@@ -153,7 +153,10 @@ public partial class MainPage : ContentPage
                     await ble._rcCharacteristic.WriteAsync(data);
                     // Don't set _isSequenceRunning here - wait for device response
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    await DisplayAlert("Error", "Failed to stop sequence on device", "OK");
+                }
             }
         }
         else
@@ -362,6 +365,7 @@ public partial class MainPage : ContentPage
         
         // Start sequences on selected devices
         int startedCount = 0;
+        var failedDevices = new List<int>();
         foreach (int i in selectedDevices)
         {
             var ble = bluetooth[i];
@@ -395,11 +399,13 @@ public partial class MainPage : ContentPage
             catch (Exception ex)
             {
                 // Failed to start sequence on device
+                failedDevices.Add(i);
             }
         }
         
-        string deviceList = string.Join(", ", selectedDevices.Select(i => $"Device {i + 1}"));
-        await DisplayAlert("Success", $"Started {startedCount} sequence{(startedCount > 1 ? "s" : "")} on:\n{deviceList}", "OK");
+        string deviceList = string.Join(", ", selectedDevices.Except(failedDevices).Select(i => $"Device {i + 1}"));
+        string failedList = failedDevices.Count > 0 ? "\nFailed on: " + string.Join(", ", failedDevices.Select(i => $"Device {i + 1}")) : "";
+        await DisplayAlert("Success", $"Started {startedCount} sequence{(startedCount > 1 ? "s" : "")} on:\n{deviceList}{failedList}", "OK");
     }
 
     private async void OnRockerSaveSequenceToDevice_Clicked(object sender, EventArgs e)
@@ -439,6 +445,7 @@ public partial class MainPage : ContentPage
         
         // Save to selected devices
         int savedCount = 0;
+        var failedDevices = new List<int>();
         foreach (int deviceIndex in selectedDevices)
         {
             try
@@ -456,11 +463,13 @@ public partial class MainPage : ContentPage
             catch (Exception ex)
             {
                 // Failed to save sequence to device
+                failedDevices.Add(deviceIndex);
             }
         }
         
-        string deviceList = string.Join(", ", selectedDevices.Select(i => $"Device {i + 1}"));
-        await DisplayAlert("Success", $"Sequence saved to {savedCount} device(s):\n{deviceList}", "OK");
+        string deviceList = string.Join(", ", selectedDevices.Except(failedDevices).Select(i => $"Device {i + 1}"));
+        string failedList = failedDevices.Count > 0 ? "\nFailed on: " + string.Join(", ", failedDevices.Select(i => $"Device {i + 1}")) : "";
+        await DisplayAlert("Success", $"Sequence saved to {savedCount} device(s):\n{deviceList}{failedList}", "OK");
     }
 
     private void OnRockerLoopSq_Clicked(object sender, EventArgs e)

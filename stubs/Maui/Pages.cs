@@ -15,6 +15,15 @@ namespace Microsoft.Maui.Controls
     {
         internal static readonly ModalNavigation Modal = new ModalNavigation();
 
+        public event EventHandler Disappearing;
+
+        // As MAUI does, a page container's current page disappears with it.
+        internal void SendDisappearing()
+        {
+            (this as NavigationPage)?.CurrentPage.SendDisappearing();
+            Disappearing?.Invoke(this, EventArgs.Empty);
+        }
+
         public Task DisplayAlert(string title, string message, string cancel) => Alert.Show(title, message, false, cancel);
 
         public async Task<bool> DisplayAlert(string title, string message, string accept, string cancel)
@@ -98,6 +107,7 @@ namespace Microsoft.Maui.Controls
                 page = stack[^1];
                 stack.RemoveAt(stack.Count - 1);
             }
+            page.SendDisappearing();
             return Task.FromResult(page);
         }
     }

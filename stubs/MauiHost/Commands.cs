@@ -15,7 +15,7 @@ namespace MauiHost
         {
             var rest = line;
             var command = Host.Word(ref rest).ToLowerInvariant();
-            if (command is "tap" or "enter" or "pick" or "slide" or "item" or "check" or "drag" && Alert.Open.Count > 0)
+            if (command is "tap" or "doubletap" or "back" or "enter" or "pick" or "slide" or "item" or "check" or "drag" && Alert.Open.Count > 0)
             {
                 throw new CommandException($"an alert is open, answer it first: {Screen.Describe(Alert.Open[0])}");
             }
@@ -25,6 +25,17 @@ namespace MauiHost
                     return Screen.Print(host.Page);
                 case "tap":
                     return Tap(host, rest);
+                case "doubletap":
+                    // Two clicks in quick succession, both before the app has handled the first (a modal page still closing).
+                    return Tap(host, rest, 2);
+                case "back":
+                    // The system back button: the platform closes the top modal page, which does not handle it itself.
+                    if (host.Page.Navigation.ModalStack.Count == 0)
+                    {
+                        throw new CommandException("no modal page is open");
+                    }
+                    host.Page.Navigation.PopModalAsync();
+                    return "";
                 case "enter":
                 {
                     var entry = Named<Entry>(host, Host.Word(ref rest));
@@ -109,11 +120,11 @@ namespace MauiHost
                 case "wait":
                     throw new CommandException("wait SECONDS");
                 default:
-                    throw new CommandException($"unknown command \"{command}\" (screen, tap, enter, pick, slide, item, check, answer, plot, drag, wifi, bluetooth, wait)");
+                    throw new CommandException($"unknown command \"{command}\" (screen, tap, doubletap, back, enter, pick, slide, item, check, answer, plot, drag, wifi, bluetooth, wait)");
             }
         }
 
-        static string Tap(Host host, string rest)
+        static string Tap(Host host, string rest, int clicks = 1)
         {
             Point? position = null;
             var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -131,7 +142,10 @@ namespace MauiHost
             {
                 case Button button:
                     Usable(button);
-                    button.SendClicked();
+                    for (int i = 0; i < clicks; i++)
+                    {
+                        button.SendClicked();
+                    }
                     return "";
                 case CheckBox box:
                     Usable(box);

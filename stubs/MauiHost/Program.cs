@@ -7,7 +7,7 @@ namespace MauiHost
         {
             Console.OutputEncoding = System.Text.Encoding.UTF8;
             using var host = new Host();
-            Console.WriteLine("FlowController is running. Commands: screen, tap, enter, pick, slide, item, check, answer, plot, drag, wifi, bluetooth, wait, quit.");
+            Console.WriteLine("FlowController is running. Commands: screen, tap, doubletap, back, enter, pick, slide, item, check, answer, plot, drag, wifi, bluetooth, wait, quit.");
             string line;
             while ((line = Console.ReadLine()) != null)
             {

@@ -144,9 +144,16 @@ namespace FlowController.Tests
             using var host = new Host();
             Connect(host, 1, "Biosensor_01");
             StartTeerEverySecond(host);
+            host.Run("pick BiosensorChannel2Picker pH");
+            host.Run("tap START CHANNEL 2");
             host.Run("wait 2.5");
             host.Run("tap PLOT");
-            Until(host, () => Line(host, "BiosensorCh1PlotView").Contains(" 1 plottables"));
+            Until(host, () => Line(host, "BiosensorCh1PlotView").Contains(" 1 plottables") && Line(host, "BiosensorLastCh2Label").Contains("-"));
+            // The electrode's volts are negative above pH 7: the auto-scaled view reaches below them.
+            var screen = host.Run("screen");
+            double bottom = double.Parse(Regex.Match(screen, @"#BiosensorCh2PlotView .* y (-?[\d.]+)\.\.").Groups[1].Value, CultureInfo.InvariantCulture);
+            double last = double.Parse(Regex.Match(screen, "#BiosensorLastCh2Label \"(-[\\d,]+)\"").Groups[1].Value.Replace(',', '.'), CultureInfo.InvariantCulture);
+            Assert.True(bottom <= last, $"view from {bottom}, value {last}");
             host.Run("tap BiosensorTemperatureCheckBox");
             Until(host, () => Line(host, "BiosensorCh1PlotView").Contains(" 2 plottables"));
 

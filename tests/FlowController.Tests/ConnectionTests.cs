@@ -1,5 +1,7 @@
+using System.Text.RegularExpressions;
 using FlowController;
 using MauiHost;
+using Microsoft.Maui.Headless;
 using Plugin.BLE.Simulation;
 using Xunit;
 using static FlowController.Tests.HostSteps;
@@ -99,6 +101,30 @@ namespace FlowController.Tests
                 }
                 Assert.Contains("VerticalStackLayout " + t.panel, screen);
             }
+
+            host.Run("tap 3");
+            host.Run("tap PLOT");
+            Assert.Contains("#BiosensorPlotPanel", host.Run("screen"));
+            host.Run("tap 2");
+            Assert.DoesNotContain("#BiosensorPlotPanel", host.Run("screen"));
+        }
+
+        [Fact]
+        public void ATabTappedWhileConnectingLeavesTheDeviceInTheTabThatConnectedIt()
+        {
+            using var host = new Host();
+            host.Run("tap SCAN DEVICES");
+            var row = Regex.Match(host.Run("screen"), @"\[(\d+)\] ""FlowController_01""").Groups[1].Value;
+            var connecting = Task.Run(() => host.Run("item foundBLEDevicesListView " + row));
+            Assert.True(SpinWait.SpinUntil(() => host.OnUi(() => UiThread.Current.UserOperations) > 0, 5000));
+            host.Run("tap 2");
+            connecting.Wait();
+
+            Assert.True(host.OnUi(() => MainPage.bluetooth[0].bluetoothConnected));
+            Assert.False(host.OnUi(() => MainPage.bluetooth[1].bluetoothConnected));
+            Assert.DoesNotContain("#labelBLEDeviceConected", host.Run("screen"));
+            host.Run("tap 1");
+            Assert.Contains("#labelBLEDeviceConected \"FlowController_01 connected\"", host.Run("screen"));
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.RegularExpressions;
 using MauiHost;
+using Microsoft.Maui.Headless;
 using Plugin.BLE.Simulation;
 using Xunit;
 
@@ -25,6 +26,13 @@ namespace FlowController.Tests
                     && host.Run("screen").Contains($"\"{name} connected\""));
             }
             return output;
+        }
+
+        // The system back button on a dialog: it closes, and nothing the app started is left waiting for it.
+        internal static void Back(Host host)
+        {
+            Run(host, "back");
+            Assert.Equal(0, host.OnUi(() => UiThread.Current.UserOperations));
         }
 
         internal static void Until(Host host, Func<bool> done, double seconds = 10)

@@ -88,18 +88,26 @@ namespace FlowController.Tests
             Connect(h, 2, "Rocker_02");
             Run(h, "tap SEQUENCE", "tap MOVE TO ANGLE", "enter RockerMoveToAngleValue 15", "tap ADD",
                 "tap WAIT TIME", "enter RockerWaitTimeSecondsValue 20", "tap ADD", "tap SAVE TO DEVICES");
+            Back(h);
+            h.Run("tap SAVE TO DEVICES");
             var dialog = h.Run("screen");
             Assert.Contains("SAVE ROCKER SEQUENCE", dialog);
             Assert.Contains("CheckBox [x]\n    Label \"Device 2: Rocker_02\"", dialog.Replace("\r", ""));
             Run(h, "check Rocker_01");
-            Assert.Contains("Sequence saved to 2 device(s)", h.Run("tap SAVE"));
+            var saved = h.Run("doubletap SAVE");
+            Assert.DoesNotContain("error", saved);
+            Assert.Contains("Sequence saved to 2 device(s)", saved);
             Run(h, "answer OK");
             Assert.Equal("S;WAIT_TIME:20|", Frames("Rocker_01").Last());
             Assert.Equal("S;MOVE:15|WAIT_TIME:20|", Frames("Rocker_02").Last());
 
             Run(h, "tap START ALL SEQUENCES");
+            Back(h);
+            Run(h, "tap START ALL SEQUENCES");
             Assert.Contains("START ROCKER SEQUENCES", h.Run("screen"));
-            Assert.Contains("Started 2 sequences", h.Run("tap START"));
+            var started = h.Run("doubletap START");
+            Assert.DoesNotContain("error", started);
+            Assert.Contains("Started 2 sequences", started);
             Run(h, "answer OK");
             Assert.Contains("R1;", Frames("Rocker_01"));
             Assert.Contains("R1;", Frames("Rocker_02"));

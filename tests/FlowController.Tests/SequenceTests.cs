@@ -137,16 +137,24 @@ namespace FlowController.Tests
             Run(h, "tap IMPORT SEQUENCE", "answer Device 1 (2 steps)", "answer OK");
 
             h.Run("tap SAVE TO DEVICES");
+            Back(h);
+            h.Run("tap SAVE TO DEVICES");
             Run(h, "check Device 1", "check Device 2");
-            Assert.Contains("Sequence saved to 1 device(s):\\nDevice 1", h.Run("tap SAVE"));
+            var saved = h.Run("doubletap SAVE");
+            Assert.DoesNotContain("error", saved);
+            Assert.Contains("Sequence saved to 1 device(s):\\nDevice 1", saved);
             h.Run("answer OK");
             Assert.Equal("S;START_DEVICE|STOP_DEVICE|", Frames("FlowController_01").Last());
             Assert.DoesNotContain(Frames("FlowController_02"), f => f.StartsWith("S;"));
 
             h.Run("tap START ALL SEQUENCES");
+            Back(h);
+            h.Run("tap START ALL SEQUENCES");
             Assert.Contains("Device 2: FlowController_02 (2 steps)", h.Run("screen"));
             Run(h, "check Device 1");
-            Assert.Contains("Started 1 sequence on:\\nDevice 2", h.Run("tap START"));
+            var started = h.Run("doubletap START");
+            Assert.DoesNotContain("error", started);
+            Assert.Contains("Started 1 sequence on:\\nDevice 2", started);
             h.Run("answer OK");
             var frames = Frames("FlowController_02");
             Assert.InRange(Array.IndexOf(frames, "S;START_DEVICE|STOP_DEVICE|"), 0, Array.IndexOf(frames, "R1;") - 1);

@@ -269,9 +269,9 @@ namespace FlowController
                 }
             }
 
-            bool heartbeatCh1Active = nextMeasurementSecondsCh1 > 0;
+            bool heartbeatCh1Active = nextMeasurementSecondsCh1 >= 0;
 
-            bool heartbeatCh2Active = nextMeasurementSecondsCh2 > 0;
+            bool heartbeatCh2Active = nextMeasurementSecondsCh2 >= 0;
 
             // Start is pending until the firmware confirms with the WA/WB signal.
             if (var.channel1StartPending)

@@ -107,7 +107,7 @@ public partial class MainPage : ContentPage
             if (dataMaxTimeCh1 <= dataMinTimeCh1) dataMaxTimeCh1 = dataMinTimeCh1 + 60;
 
             var collectedMaxCh1 = ch1Snapshot.Length > 0 ? Math.Max(ch1Snapshot.Max(p => p.Value) * 1.15, 1.0) : 1.0;
-            var collectedMinCh1 = ch1Snapshot.Length > 0 ? Math.Min(ch1Snapshot.Min(p => p.Value) * 0.85, 0.0) : 0.0;
+            var collectedMinCh1 = ch1Snapshot.Length > 0 ? Math.Min(ch1Snapshot.Min(p => p.Value) * 1.15, 0.0) : 0.0;
 
             // Smart Layout Shift detection for Ch1
             if (v._ch1AutoScale && v._ch1HasStoredLimits)
@@ -180,7 +180,7 @@ public partial class MainPage : ContentPage
             if (dataMaxTimeCh2 <= dataMinTimeCh2) dataMaxTimeCh2 = dataMinTimeCh2 + 60;
 
             var collectedMaxCh2 = ch2Snapshot.Length > 0 ? Math.Max(ch2Snapshot.Max(p => p.Value) * 1.15, 1.0) : 1.0;
-            var collectedMinCh2 = ch2Snapshot.Length > 0 ? Math.Min(ch2Snapshot.Min(p => p.Value) * 0.85, 0.0) : 0.0;
+            var collectedMinCh2 = ch2Snapshot.Length > 0 ? Math.Min(ch2Snapshot.Min(p => p.Value) * 1.15, 0.0) : 0.0;
 
             // Smart Layout Shift detection for Ch2
             if (v._ch2AutoScale && v._ch2HasStoredLimits)
@@ -257,6 +257,9 @@ public partial class MainPage : ContentPage
                 // Update temporal values
                 BiosensorLastCh1Label.Text = lastCh1;
                 BiosensorLastCh2Label.Text = lastCh2;
+
+                BiosensorCh1PlotView.Refresh();
+                BiosensorCh2PlotView.Refresh();
             });
         }
         catch (Exception)
@@ -410,6 +413,7 @@ public partial class MainPage : ContentPage
         catch (Exception ex)
         {
             Debug.WriteLine($"[BIOSENSOR-WIFI] Exception downloading history for device {deviceIdx}: {ex.Message}");
+            MainThread.BeginInvokeOnMainThread(() => DisplayAlert("Recovery Failed", "Could not download the history: " + ex.Message, "OK"));
         }
         finally
         {

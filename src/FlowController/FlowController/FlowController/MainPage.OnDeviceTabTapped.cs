@@ -178,6 +178,7 @@ namespace FlowController
                     PlotPanel.IsVisible = false;
                     SequencePanel.IsVisible = false;
                     BiosensorControlPanel.IsVisible = false;
+                    BiosensorPlotPanel.IsVisible = false;
 
                     RockerSequenceStepsCollection.ItemsSource = rockerVariables[currentDevice].SequenceSteps;
                     var rv = rockerVariables[currentDevice];
@@ -238,6 +239,8 @@ namespace FlowController
                     ProgramButton.IsVisible = true;
                     SetPlotNavigationVisible(true); // UNDEFINED: Ja, bithilfe wieder umschalten
                     Grid.SetColumnSpan(ProgramButton, 1);
+                    Grid.SetColumn(PlotButtonContainer, 2);
+                    Grid.SetColumnSpan(PlotButtonContainer, 1);
                     SequenceIndicatorLED.IsVisible = false;
                     SaveDataIndicatorLED.IsVisible = false;
                     SequenceIndicatorLEDName.IsVisible = false;

@@ -123,6 +123,7 @@ namespace FlowController
                 {
                     await _bluetoothAdapter.StopScanningForDevicesAsync();
                 }
+                if (scanTask.IsFaulted) await scanTask;
 
                 foreach (var device in _bluetoothAdapter.ConnectedDevices)
                 {

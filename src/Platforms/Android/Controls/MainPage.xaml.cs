@@ -201,10 +201,11 @@ public partial class MainPage : ContentPage
     };
 
     var tcs = new TaskCompletionSource<List<int>>();
+    selectionPage.Disappearing += (s, e) => tcs.TrySetResult(null);
 
     cancelButton.Clicked += (s, e) =>
     {
-        tcs.SetResult(null);
+        if (!tcs.TrySetResult(null)) return;
         Navigation.PopModalAsync();
     };
 
@@ -216,7 +217,7 @@ public partial class MainPage : ContentPage
             .Select(item => item.deviceIndex)
             .ToList();
         
-        tcs.SetResult(selectedDevices);
+        if (!tcs.TrySetResult(selectedDevices)) return;
         Navigation.PopModalAsync();
     };
 
@@ -424,10 +425,11 @@ public partial class MainPage : ContentPage
     };
 
     var tcs = new TaskCompletionSource<List<int>>();
+    selectionPage.Disappearing += (s, e) => tcs.TrySetResult(null);
 
     cancelButton.Clicked += (s, e) =>
     {
-        tcs.SetResult(null);
+        if (!tcs.TrySetResult(null)) return;
         Navigation.PopModalAsync();
     };
 
@@ -439,7 +441,7 @@ public partial class MainPage : ContentPage
             .Select(item => item.deviceIndex)
             .ToList();
         
-        tcs.SetResult(selectedDevices);
+        if (!tcs.TrySetResult(selectedDevices)) return;
         Navigation.PopModalAsync();
     };
 
