@@ -110,7 +110,7 @@ namespace FlowController.Tests
         }
 
         [Fact]
-        public void ATabTappedWhileConnectingLeavesTheDeviceInTheTabThatConnectedIt()
+        public async Task ATabTappedWhileConnectingLeavesTheDeviceInTheTabThatConnectedIt()
         {
             using var host = new Host();
             host.Run("tap SCAN DEVICES");
@@ -118,7 +118,7 @@ namespace FlowController.Tests
             var connecting = Task.Run(() => host.Run("item foundBLEDevicesListView " + row));
             Assert.True(SpinWait.SpinUntil(() => host.OnUi(() => UiThread.Current.UserOperations) > 0, 5000));
             host.Run("tap 2");
-            connecting.Wait();
+            await connecting;
 
             Assert.True(host.OnUi(() => MainPage.bluetooth[0].bluetoothConnected));
             Assert.False(host.OnUi(() => MainPage.bluetooth[1].bluetoothConnected));
