@@ -1,5 +1,8 @@
 using System.Buffers.Binary;
+using System.Net.Http;
+using System.Numerics;
 using System.Runtime.Versioning;
+using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
 #if WINDOWS
@@ -7,6 +10,8 @@ using Microsoft.UI.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
 #endif
 using ScottPlot;
+using ScottPlot.Maui;
+using ScottPlot.Plottables;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
@@ -24,6 +29,13 @@ namespace FlowController
     {
         private sealed partial class HelperState
         {
+        }
+
+        private sealed partial class dz
+        {
+            public dz()
+            {
+            }
         }
     }
 }
