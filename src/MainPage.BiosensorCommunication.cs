@@ -497,36 +497,36 @@ namespace FlowController
         private void ReadChannelUiToState(biosensorDataVariables v, int channel)
         {
             string mode = (channel == 1 ? v.channel1Mode : v.channel2Mode) ?? "";
-            int intervalSeconds = 0;
-            int amount = 0;
+            int intervalHours = 0;
+            int intervalMinutes = 0;
             string frequency = "12,5";
             string stopAfter = "-1";
 
             switch (mode)
             {
                 case "TEER":
-                    int.TryParse(channel == 1 ? BiosensorCh1TeerIntervalHoursEntry.Text : BiosensorCh2TeerIntervalHoursEntry.Text, out intervalSeconds);
-                    int.TryParse(channel == 1 ? BiosensorCh1TeerIntervalMinutesEntry.Text : BiosensorCh2TeerIntervalMinutesEntry.Text, out amount);
+                    int.TryParse(channel == 1 ? BiosensorCh1TeerIntervalHoursEntry.Text : BiosensorCh2TeerIntervalHoursEntry.Text, out intervalHours);
+                    int.TryParse(channel == 1 ? BiosensorCh1TeerIntervalMinutesEntry.Text : BiosensorCh2TeerIntervalMinutesEntry.Text, out intervalMinutes);
                     frequency = channel == 1 ? BiosensorCh1TeerFrequencyEntry.Text : BiosensorCh2TeerFrequencyEntry.Text;
                     if (frequency == null) frequency = "12,5";
                     stopAfter = channel == 1 ? BiosensorCh1TeerStopAfterEntry.Text : BiosensorCh2TeerStopAfterEntry.Text;
                     if (stopAfter == null) stopAfter = "-1";
                     break;
                 case "pH":
-                    int.TryParse(channel == 1 ? BiosensorCh1PhIntervalHoursEntry.Text : BiosensorCh2PhIntervalHoursEntry.Text, out intervalSeconds);
-                    int.TryParse(channel == 1 ? BiosensorCh1PhIntervalMinutesEntry.Text : BiosensorCh2PhIntervalMinutesEntry.Text, out amount);
+                    int.TryParse(channel == 1 ? BiosensorCh1PhIntervalHoursEntry.Text : BiosensorCh2PhIntervalHoursEntry.Text, out intervalHours);
+                    int.TryParse(channel == 1 ? BiosensorCh1PhIntervalMinutesEntry.Text : BiosensorCh2PhIntervalMinutesEntry.Text, out intervalMinutes);
                     stopAfter = channel == 1 ? BiosensorCh1PhStopAfterEntry.Text : BiosensorCh2PhStopAfterEntry.Text;
                     if (stopAfter == null) stopAfter = "-1";
                     break;
                 case "Glucose":
-                    int.TryParse(channel == 1 ? BiosensorCh1GlucoseIntervalHoursEntry.Text : BiosensorCh2GlucoseIntervalHoursEntry.Text, out intervalSeconds);
-                    int.TryParse(channel == 1 ? BiosensorCh1GlucoseIntervalMinutesEntry.Text : BiosensorCh2GlucoseIntervalMinutesEntry.Text, out amount);
+                    int.TryParse(channel == 1 ? BiosensorCh1GlucoseIntervalHoursEntry.Text : BiosensorCh2GlucoseIntervalHoursEntry.Text, out intervalHours);
+                    int.TryParse(channel == 1 ? BiosensorCh1GlucoseIntervalMinutesEntry.Text : BiosensorCh2GlucoseIntervalMinutesEntry.Text, out intervalMinutes);
                     stopAfter = channel == 1 ? BiosensorCh1GlucoseStopAfterEntry.Text : BiosensorCh2GlucoseStopAfterEntry.Text;
                     if (stopAfter == null) stopAfter = "-1";
                     break;
                 case "Lactate":
-                    int.TryParse(channel == 1 ? BiosensorCh1LactateIntervalHoursEntry.Text : BiosensorCh2LactateIntervalHoursEntry.Text, out intervalSeconds);
-                    int.TryParse(channel == 1 ? BiosensorCh1LactateIntervalMinutesEntry.Text : BiosensorCh2LactateIntervalMinutesEntry.Text, out amount);
+                    int.TryParse(channel == 1 ? BiosensorCh1LactateIntervalHoursEntry.Text : BiosensorCh2LactateIntervalHoursEntry.Text, out intervalHours);
+                    int.TryParse(channel == 1 ? BiosensorCh1LactateIntervalMinutesEntry.Text : BiosensorCh2LactateIntervalMinutesEntry.Text, out intervalMinutes);
                     stopAfter = channel == 1 ? BiosensorCh1LactateStopAfterEntry.Text : BiosensorCh2LactateStopAfterEntry.Text;
                     if (stopAfter == null) stopAfter = "-1";
                     break;
@@ -534,15 +534,15 @@ namespace FlowController
 
             if (channel == 1)
             {
-                v.channel1IntervalHours = intervalSeconds;
-                v.channel1IntervalMinutes = amount;
+                v.channel1IntervalHours = intervalHours;
+                v.channel1IntervalMinutes = intervalMinutes;
                 v.channel1FrequencyHz = frequency;
                 v.channel1StopAfter = stopAfter;
             }
             else
             {
-                v.channel2IntervalHours = intervalSeconds;
-                v.channel2IntervalMinutes = amount;
+                v.channel2IntervalHours = intervalHours;
+                v.channel2IntervalMinutes = intervalMinutes;
                 v.channel2FrequencyHz = frequency;
                 v.channel2StopAfter = stopAfter;
             }

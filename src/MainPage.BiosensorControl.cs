@@ -381,13 +381,13 @@ private void InitializeBiosensorPlots()
         {
             z1.LineStyle.Color = zoomRectColor;
             z1.LineStyle.Width = 2;
-            SetZoomRectangleFillColor(z1, zoomRectColor.WithAlpha((byte)MaxAngle));
+            SetZoomRectangleFillColor(z1, zoomRectColor.WithAlpha((byte)50));
         }
         if (BiosensorCh2PlotView.Plot.ZoomRectangle is ScottPlot.Plottables.ZoomRectangle z2)
         {
             z2.LineStyle.Color = zoomRectColor;
             z2.LineStyle.Width = 2;
-            SetZoomRectangleFillColor(z2, zoomRectColor.WithAlpha((byte)MaxAngle));
+            SetZoomRectangleFillColor(z2, zoomRectColor.WithAlpha((byte)50));
         }
     }
     else

@@ -320,14 +320,14 @@ public partial class MainPage : ContentPage
                         if (!DateTime.TryParseExact(parts[0].Trim(), "yyyyMMdd_HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime time))
                             continue;
 
-                        double v1_col = 0;
-                        double v2_col = 0;
+                        double ch1Value = 0;
+                        double ch2Value = 0;
                         double tempVal = 0;
                         bool hasCh1 = false;
                         bool hasCh2 = false;
                         bool hasTemp = false;
                         
-                        string modeCh1 = parts[1].ToUpper().Trim();
+                        string mode = parts[1].ToUpper().Trim();
                         string deviceCh = parts[2].ToUpper().Trim();
                         
                         if (double.TryParse(parts[parts.Length - 1].Trim().Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double tempParsed))
@@ -342,7 +342,7 @@ public partial class MainPage : ContentPage
                         foreach (var part in parts)
                         {
                             string p = part.Trim().ToUpper();
-                            if (modeCh1 == "TEER")
+                            if (mode == "TEER")
                             {
                                 if (p.StartsWith("ZN"))
                                 {
@@ -350,7 +350,7 @@ public partial class MainPage : ContentPage
                                         hasData = true;
                                 }
                             }
-                            else if (modeCh1 == "PH")
+                            else if (mode == "PH")
                             {
                                 if (p.StartsWith("E"))
                                 {
@@ -358,7 +358,7 @@ public partial class MainPage : ContentPage
                                         hasData = true;
                                 }
                             }
-                            else if (modeCh1 == "GLU" || modeCh1 == "LAC")
+                            else if (mode == "GLU" || mode == "LAC")
                             {
                                 if (p.StartsWith("I"))
                                 {
@@ -370,17 +370,17 @@ public partial class MainPage : ContentPage
 
                         if (hasData)
                         {
-                            if (deviceCh == "CH1") { v1_col = extractedDataValue; hasCh1 = true; }
-                            else if (deviceCh == "CH2") { v2_col = extractedDataValue; hasCh2 = true; }
+                            if (deviceCh == "CH1") { ch1Value = extractedDataValue; hasCh1 = true; }
+                            else if (deviceCh == "CH2") { ch2Value = extractedDataValue; hasCh2 = true; }
                         }
 
                         if (hasCh1)
                         {
-                            parsedCh1.Add(new PlotDataPoint { Time = time, Value = v1_col });
+                            parsedCh1.Add(new PlotDataPoint { Time = time, Value = ch1Value });
                         }
                         if (hasCh2)
                         {
-                            parsedCh2.Add(new PlotDataPoint { Time = time, Value = v2_col });
+                            parsedCh2.Add(new PlotDataPoint { Time = time, Value = ch2Value });
                         }
                         if (hasTemp)
                         {
@@ -475,13 +475,13 @@ public partial class MainPage : ContentPage
 
     private void OnResetBiosensorCh1Zoom_Clicked(object sender, EventArgs e)
     {
-        var var = biosensorVariables[currentDevice];
-        var._ch1AutoScale = true;
-        var._ch1HasStoredLimits = false;
+        var v = biosensorVariables[currentDevice];
+        v._ch1AutoScale = true;
+        v._ch1HasStoredLimits = false;
         BiosensorCh1InfoOverlay.IsVisible = false;
         UpdateZoomButtonVisual(ResetBiosensorCh1ZoomButton, true);
         
-        if (var.panelSelected == 1)
+        if (v.panelSelected == 1)
         {
             UpdateBiosensorPlots();
         }
@@ -489,13 +489,13 @@ public partial class MainPage : ContentPage
 
     private void OnResetBiosensorCh2Zoom_Clicked(object sender, EventArgs e)
     {
-        var var = biosensorVariables[currentDevice];
-        var._ch2AutoScale = true;
-        var._ch2HasStoredLimits = false;
+        var v = biosensorVariables[currentDevice];
+        v._ch2AutoScale = true;
+        v._ch2HasStoredLimits = false;
         BiosensorCh2InfoOverlay.IsVisible = false;
         UpdateZoomButtonVisual(ResetBiosensorCh2ZoomButton, true);
         
-        if (var.panelSelected == 1)
+        if (v.panelSelected == 1)
         {
             UpdateBiosensorPlots();
         }

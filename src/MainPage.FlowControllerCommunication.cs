@@ -40,7 +40,7 @@ namespace FlowController
         /// The synchronization flags also prevent the simultaneous execution of multiple instances of this routine 
         /// (in separate asynchronous threads), which could occur if BLE communication is accidentally enabled multiple times.
         /// </summary>
-        public async void BLEFCCommunication(MainPage.flowcontrollerDataVariables var, MainPage.bluetoothVariables ble)
+        public async void BLEFCCommunication(flowcontrollerDataVariables var, bluetoothVariables ble)
         {
             // SYNCHRONIZATION FLAG 1: If already processing a Bluetooth transaction, abort this cycle to prevent multiple overlapping calls
             if (ble._isCommunicating)
@@ -62,10 +62,10 @@ namespace FlowController
 
                         // 1. READ actions
                         var result = await ble._fcCharacteristic.ReadAsync();
-                        string text_S = Encoding.UTF8.GetString(result.Item1, 0, result.Item1.Length).Trim();
+                        string receivedText = Encoding.UTF8.GetString(result.data, 0, result.data.Length).Trim();
 
                         // --- SPLIT COMBINED FRAMES: Split on both carriage return (\r) and line feed (\n) ---
-                        string[] rawLines = text_S.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] rawLines = receivedText.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
                         if (rawLines.Length == 0) return; // Valid guard statement, completely safe here
 
                         // --- 1.1 SEQUENCE FRAME (S|) ---
@@ -99,7 +99,7 @@ namespace FlowController
                         }
 
                         // --- 1.2 STATUS PACKET (Separated by ';') ---
-                        string[] tp = rawLines[0].Split(';', StringSplitOptions.RemoveEmptyEntries);
+                        string[] tokens = rawLines[0].Split(';', StringSplitOptions.RemoveEmptyEntries);
 
                         bool hasSequenceSaved = false;
 
@@ -110,7 +110,7 @@ namespace FlowController
                         double waitVolumeAccumulated = 0.0;
                         int loopProgress = 0; // Local capture for loop counter
 
-                        foreach (string v in tp)
+                        foreach (string v in tokens)
                         {
                             if (v.StartsWith("V")) double.TryParse(v.Substring(1), NumberStyles.Any, CultureInfo.InvariantCulture, out var.voltage);
                             else if (v.StartsWith("F")) double.TryParse(v.Substring(1), NumberStyles.Any, CultureInfo.InvariantCulture, out var.flow);
@@ -353,7 +353,7 @@ namespace FlowController
                         }
 
                         // Update Log Text
-                        var.text = GetTimeNow() + ": " + text_S;
+                        var.text = GetTimeNow() + ": " + receivedText;
 
                         MainThread.BeginInvokeOnMainThread(() =>
                         {
@@ -757,7 +757,7 @@ namespace FlowController
                     flowZr.LineStyle.Color = borderColor;
                     flowZr.LineStyle.Width = 2f;
                     // Set the read-only fill style through reflection
-                    SetZoomRectangleFillColor(flowZr, borderColor.WithAlpha((byte)MaxAngle));
+                    SetZoomRectangleFillColor(flowZr, borderColor.WithAlpha((byte)50));
                 }
 
                 // Voltage Plot ZoomRectangle
@@ -765,7 +765,7 @@ namespace FlowController
                 {
                     volZr.LineStyle.Color = borderColor;
                     volZr.LineStyle.Width = 2f;
-                    SetZoomRectangleFillColor(volZr, borderColor.WithAlpha((byte)MaxAngle));
+                    SetZoomRectangleFillColor(volZr, borderColor.WithAlpha((byte)50));
                 }
             }
             else

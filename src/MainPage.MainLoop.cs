@@ -81,26 +81,26 @@ public partial class MainPage : ContentPage
         if (DeviceInfo.Platform == DevicePlatform.WinUI)
         {
             var density = DeviceDisplay.Current.MainDisplayInfo.Density;
-            int l2 = 70;
-            int b = 40;
-            int r = 60;
-            int t = 10;
+            int left = 70;
+            int bottom = 40;
+            int right = 60;
+            int top = 10;
 
             if (density >= 1.25 && density < 1.5)
             {
-                l2 = 70;
-                b = 350;
-                r = 120;
-                t = 10;
+                left = 70;
+                bottom = 350;
+                right = 120;
+                top = 10;
             }
             else if (density >= 1.5)
             {
-                l2 = 105;
-                b = 160;
-                r = 90;
-                t = 15;
+                left = 105;
+                bottom = 160;
+                right = 90;
+                top = 15;
             }
-            return new ScottPlot.PixelPadding(left: l2, bottom: b, right: r, top: t);
+            return new ScottPlot.PixelPadding(left: left, bottom: bottom, right: right, top: top);
         }
 
         // --- IOS LOGIC ---
@@ -141,7 +141,7 @@ public partial class MainPage : ContentPage
 
     int selectedDevice = 1;
     int currentDevice = 0;
-    int developer = 0;
+    int developerTapCount = 0;
     int _selectedSequenceStepIndex = -1;
     private int _selectedRockerSequenceStepIndex = -1;
 

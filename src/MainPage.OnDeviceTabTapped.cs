@@ -7,11 +7,11 @@ namespace FlowController
     {
         private void DeveloperButtonClicked(object sender, EventArgs e)
         {
-            developer++;
-            if (developer > 10)
+            developerTapCount++;
+            if (developerTapCount > 10)
             {
                 labelBLECommunication.IsVisible = !labelBLECommunication.IsVisible;
-                developer = 0;
+                developerTapCount = 0;
             }
         }
 

@@ -66,10 +66,10 @@ namespace FlowController
                     baseText = baseText.Substring(2);
                 }
 
-                int colonSlashIndex = baseText.IndexOf(" (");
-                if (colonSlashIndex > 0)
+                int parenIndex = baseText.IndexOf(" (");
+                if (parenIndex > 0)
                 {
-                    baseText = baseText.Substring(0, colonSlashIndex);
+                    baseText = baseText.Substring(0, parenIndex);
                 }
 
                 int colonIndex = baseText.IndexOf(": ");

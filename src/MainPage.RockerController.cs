@@ -29,7 +29,7 @@ namespace FlowController
                 var Rocker_rc_Data = await ble._rcCharacteristic.ReadAsync();
 
                 string Rocker_data_received = "";
-                Rocker_data_received += Encoding.UTF8.GetString(Rocker_rc_Data.Item1, 0, Rocker_rc_Data.Item1.Length) + Environment.NewLine;
+                Rocker_data_received += Encoding.UTF8.GetString(Rocker_rc_Data.data, 0, Rocker_rc_Data.data.Length) + Environment.NewLine;
 
                 // Only the first line of the message is processed
                 var lines = Rocker_data_received.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
@@ -209,7 +209,7 @@ namespace FlowController
                         {
                             await Task.Delay(100);
                             var seqResponse = await ble._rcCharacteristic.ReadAsync();
-                            string seqData = Encoding.UTF8.GetString(seqResponse.Item1, 0, seqResponse.Item1.Length).Trim();
+                            string seqData = Encoding.UTF8.GetString(seqResponse.data, 0, seqResponse.data.Length).Trim();
 
                             if (seqData.StartsWith("S|"))
                             {

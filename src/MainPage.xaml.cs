@@ -413,11 +413,11 @@ namespace FlowController
                 IsBusyIndicator.IsVisible = true;
                 IsBusyIndicator.IsRunning = true;
 
-                int timeoutMs = 10;
-                while (bluetooth[currentDevice]._isCommunicating && timeoutMs > 0)
+                int remainingPolls = 10;
+                while (bluetooth[currentDevice]._isCommunicating && remainingPolls > 0)
                 {
                     await Task.Delay(100);
-                    timeoutMs--;
+                    remainingPolls--;
                 }
 
                 labelBLEDeviceConected.IsVisible = false;
