@@ -202,8 +202,7 @@ private async Task<bool> StartBiosensorAsync(int deviceIndex, int channel = 0) /
                 v.channel1Command = ch1;
                 sentCh1 = true;
                 v.text = $"{GetTimeNow()}: TX → {cmd1}";
-                int idx1 = Array.IndexOf(biosensorVariables, v);
-                MainThread.BeginInvokeOnMainThread(() => { if (idx1 == currentDevice) labelBLECommunication.Text = v.text; });
+                MainThread.BeginInvokeOnMainThread(() => { if (deviceIndex == currentDevice) labelBLECommunication.Text = v.text; });
                 await Task.Delay(120);
             }
         }
@@ -218,8 +217,7 @@ private async Task<bool> StartBiosensorAsync(int deviceIndex, int channel = 0) /
                 v.channel2Command = ch2;
                 sentCh2 = true;
                 v.text = $"{GetTimeNow()}: TX → {cmd2}";
-                int idx2 = Array.IndexOf(biosensorVariables, v);
-                MainThread.BeginInvokeOnMainThread(() => { if (idx2 == currentDevice) labelBLECommunication.Text = v.text; });
+                MainThread.BeginInvokeOnMainThread(() => { if (deviceIndex == currentDevice) labelBLECommunication.Text = v.text; });
                 await Task.Delay(120);
             }
         }

@@ -82,9 +82,6 @@ public partial class MainPage : ContentPage
             var black = ScottPlot.Color.FromHex("#111111");
             var transparent = ScottPlot.Color.FromHex("#00000000");
 
-            var padding = GetPlotPadding();
-            var leftPad = Math.Max(padding.Left, 90f);
-
             // Update Channel 1
             BiosensorCh1PlotView.Plot.Clear();
 

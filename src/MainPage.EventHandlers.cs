@@ -663,7 +663,7 @@ namespace FlowController
         private void OnRockerAngleEntryChanged(object sender, TextChangedEventArgs e)
         {
             var variables = rockerVariables[currentDevice];
-            if (int.TryParse(e.NewTextValue, out var value) && value >= -50 && value <= MaxAngle)
+            if (int.TryParse(e.NewTextValue, out var value) && value >= -MaxAngle && value <= MaxAngle)
             {
                 variables.angle = value;
                 RockerAngleSlider.Value = value;

@@ -251,7 +251,7 @@ namespace FlowController
                             {
                                 // Settle window — let the device finish its own protocol turnaround before we transmit
                                 await Task.Delay(MainLoopIntervalMs);
-                                byte[] frameBytes = Encoding.UTF8.GetBytes($"XEQ;");
+                                byte[] frameBytes = Encoding.UTF8.GetBytes("XEQ;");
                                 await ble._fcCharacteristic.WriteAsync(frameBytes);
                             }
                             catch (Exception) { /* Silently ignore single failed BLE write attempts */ }
@@ -327,7 +327,7 @@ namespace FlowController
                             // Decimate the real-time stream by half for display
                             // to prevent main thread dispatcher queue saturation and progressive UI slowdowns.
                             const int kSamplingIndexInterval = 2;
-                            var._samplingCounter = (var._samplingCounter + 1);
+                            var._samplingCounter++;
                             if (var._samplingCounter >= kSamplingIndexInterval)
                             {
                                 var._samplingCounter = 0;

@@ -206,7 +206,7 @@ public partial class MainPage : ContentPage
         }
 
         // Periodic BLE/UI loop
-        this.Dispatcher.StartTimer(TimeSpan.FromMilliseconds(500), () =>
+        this.Dispatcher.StartTimer(TimeSpan.FromMilliseconds(MainLoopIntervalMs), () =>
         {
             mainLoop();
             return true;
@@ -222,8 +222,6 @@ public partial class MainPage : ContentPage
 
         for (int i = 0; i < bluetooth.Length; i++)
         {
-            IDevice temp = bluetooth[i].connectedDevice;
-
             if (bluetooth[i].deviceType == 0)
                 BLEFCCommunication(flowcontrollerVariables[i], bluetooth[i]);
             else if (bluetooth[i].deviceType == 1)

@@ -284,8 +284,7 @@ namespace FlowController
             int targetForOlder = maxTotalPoints - recentCount;
 
             // Start with 1 second spacing, keep doubling until old portion fits
-            var timeRange = data[olderCount - 1].Time - data[0].Time;
-            double timeSpan = timeRange.TotalSeconds;
+            double timeSpan = (data[olderCount - 1].Time - data[0].Time).TotalSeconds;
             double maxInterval = 1.0;
 
             while (timeSpan / maxInterval > targetForOlder)
@@ -309,8 +308,7 @@ namespace FlowController
 
             for (int i = 1; i < olderCount; i++)
             {
-                var timeDiff = data[i].Time - lastKeptTime;
-                if (timeDiff.TotalSeconds >= minSpacing)
+                if ((data[i].Time - lastKeptTime).TotalSeconds >= minSpacing)
                 {
                     downsampledOld.Add(data[i]);
                     lastKeptTime = data[i].Time;

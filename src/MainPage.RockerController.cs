@@ -689,8 +689,7 @@ namespace FlowController
                 string displayCommand = ConvertRockerDeviceFormatToDisplay(step.Trim());
                 if (!string.IsNullOrEmpty(displayCommand))
                 {
-                    string displayStep = $"Step {stepNumber}: {displayCommand}";
-                    newSteps.Add(displayStep);
+                    newSteps.Add($"Step {stepNumber}: {displayCommand}");
                     stepNumber++;
                 }
             }

@@ -189,7 +189,7 @@ namespace FlowController
                 if (dcService != null)
                 {
                     var characteristics = await dcService.GetCharacteristicsAsync();
-                    var selectedChar = characteristics.FirstOrDefault();
+                    ICharacteristic selectedChar;
 
                     Guid flowcontrollerCharId = Guid.Parse("beb5483e-36e1-4688-b7f5-ea07361b26a8");
                     Guid rockerCharId = Guid.Parse("7c3e0b4d-ff84-4650-910c-ad5d7881ca48");
