@@ -439,4 +439,4 @@ private void InitializeBiosensorPlots()
 #endregion  // Section: Biosensor Single OCP Page 
 
 
-}  /// End of MainPage : ContentPage
+}  // End of MainPage : ContentPage

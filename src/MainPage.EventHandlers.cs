@@ -252,8 +252,8 @@ namespace FlowController
             await DisplayAlert("Success", $"Sequence saved to {savedCount} device(s):\n{deviceList}{failedList}", "OK");
         }
         /// <summary>
-        /// Handles the saveDataButton click for a biosensor device.
-        /// Toggles state.sd = true / false for the currently displayed device
+        /// Handles the BiosensorSdButton click for a biosensor device.
+        /// Toggles v.sd = true / false for the currently displayed device
         /// and sends the `N` command to the device.
         /// </summary>
         private async void OnBiosensorToggleSdClicked(object sender, EventArgs e)

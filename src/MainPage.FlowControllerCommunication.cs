@@ -66,7 +66,7 @@ namespace FlowController
 
                         // --- SPLIT COMBINED FRAMES: Split on both carriage return (\r) and line feed (\n) ---
                         string[] rawLines = receivedText.Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (rawLines.Length == 0) return; // Valid guard statement, completely safe here
+                        if (rawLines.Length == 0) return;
 
                         // --- 1.1 SEQUENCE FRAME (S|) ---
                         if (rawLines[0].StartsWith("S|"))
@@ -242,7 +242,7 @@ namespace FlowController
                         }
 
                         // =========================================================
-                        // 5. Safety Handshake Retry
+                        // Safety Handshake Retry
                         // =========================================================
                         // After processing the status line, if a sequence is saved, request it!
                         if (hasSequenceSaved && var.sendXEQ)
@@ -468,7 +468,7 @@ namespace FlowController
         {
             try
             {
-                // 1. Stream the download directly to disk (Low memory footprint)
+                // Stream the download directly to disk (Low memory footprint)
                 string apUrl = DeviceAccessPointUrl + "/download";
                 string cacheDir = FileSystem.CacheDirectory;
                 string localFilePath = System.IO.Path.Combine(cacheDir, $"temp_history_{deviceIdx}.csv");
@@ -500,7 +500,7 @@ namespace FlowController
                     }
                 }
 
-                // 2. Single-pass parser (Skips the header, calculates deltas, and downsamples in one loop)
+                // Single-pass parser (Skips the header, calculates deltas)
                 List<PlotDataPoint> finalFlow = new List<PlotDataPoint>();
                 List<PlotDataPoint> finalVoltage = new List<PlotDataPoint>();
 
@@ -546,7 +546,7 @@ namespace FlowController
                     }
                 }
 
-                // 3. Calculate T0 AFTER the first loop so that the newest sample perfectly anchors to "Now"
+                // Calculate T0 AFTER the first loop so that the newest sample perfectly anchors to "Now"
                 DateTime realTimeNow = DateTime.Now;
                 DateTime t0 = realTimeNow.AddSeconds(-maxElapsedSec);
 
@@ -560,13 +560,13 @@ namespace FlowController
 
                 if (finalFlow.Count > 0) var._t0 = t0;
 
-                // 2. Local memory downsampling
+                // Local memory downsampling
                 int safeBufferThreshold = Math.Min(RecentBufferSize, finalFlow.Count);
 
                 ApplyHalvingDownsampling(finalFlow, safeBufferThreshold, MaxPlotPoints);
                 ApplyHalvingDownsampling(finalVoltage, safeBufferThreshold, MaxPlotPoints);
 
-                // 3. Atomic Thread-Safety Swap: Push data straight from parser into plot lists
+                // Atomic Thread-Safety Swap: Push data straight from parser into plot lists
                 if (finalFlow.Count > 0)
                 {
                     await MainThread.InvokeOnMainThreadAsync(() =>
@@ -585,7 +585,7 @@ namespace FlowController
                     });
                 }
 
-                // 4. Clean up local cache storage memory
+                // Clean up local cache storage memory
                 if (File.Exists(localFilePath))
                 {
                     File.Delete(localFilePath);
@@ -645,7 +645,7 @@ namespace FlowController
         }
 
         // =========================================================================
-        // 3. UI & PANEL CONTROLLERS
+        // UI & PANEL CONTROLLERS
         // =========================================================================
         private void AllPanelsHide()
         {

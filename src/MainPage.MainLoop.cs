@@ -19,7 +19,7 @@ using Android.Widget;
 public partial class MainPage : ContentPage
 {
     // -----------------------------
-    // MainPage.xaml.cs — helper for ALL platform sizing
+    // Plot padding helper for ALL platform sizing
     // -----------------------------
     private ScottPlot.PixelPadding GetPlotPadding()
     {

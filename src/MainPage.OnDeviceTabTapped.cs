@@ -143,7 +143,7 @@ namespace FlowController
                     SaveDataIndicatorLEDName.IsVisible = true;
 
                     ProgramButton.IsVisible = false;
-                    SetPlotNavigationVisible(true); // BIOSENSOR: Ja, bithilfe umschalten
+                    SetPlotNavigationVisible(true); // BIOSENSOR: plot navigation shown
                     Grid.SetColumn(PlotButtonContainer, 0);
                     Grid.SetColumnSpan(PlotButtonContainer, 3);
 
@@ -168,7 +168,7 @@ namespace FlowController
                     SequenceIndicatorLEDName.IsVisible = true;
                     SaveDataIndicatorLEDName.IsVisible = false;
 
-                    SetPlotNavigationVisible(false); // ROCKER: Nein, Bithilfe deaktivieren
+                    SetPlotNavigationVisible(false); // ROCKER: plot navigation hidden
                     Grid.SetColumnSpan(ProgramButton, 3);
                     ProgramButton.IsVisible = true;
                     Grid.SetColumn(PlotButtonContainer, 2);
@@ -237,7 +237,7 @@ namespace FlowController
                     BatteryLabel.IsVisible = false;
 
                     ProgramButton.IsVisible = true;
-                    SetPlotNavigationVisible(true); // UNDEFINED: Ja, bithilfe wieder umschalten
+                    SetPlotNavigationVisible(true); // UNDEFINED: plot navigation shown again
                     Grid.SetColumnSpan(ProgramButton, 1);
                     Grid.SetColumn(PlotButtonContainer, 2);
                     Grid.SetColumnSpan(PlotButtonContainer, 1);

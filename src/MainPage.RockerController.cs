@@ -112,7 +112,7 @@ namespace FlowController
                             if (int.TryParse(execData.Substring(0, slashIndex), out int current) &&
                                 int.TryParse(execData.Substring(slashIndex + 1), out int total))
                             {
-                                // new Report (E0/0) observe if sequence is saved.
+                                // E0/0 reports that no sequence is saved
                                 var.deviceHasSequence = total > 0;
 
                                 // If total > 0, there's a sequence saved in the device
@@ -474,7 +474,7 @@ namespace FlowController
                     // Format progress based on step type
                     if (stepText.Contains("Wait"))
                     {
-                        // WAIT_USE_s variant: progress is seconds remaining
+                        // WAIT_TIME with h/min/s: progress is seconds remaining
                         if (stepText.Contains("h") || stepText.Contains("min") || stepText.Contains("s"))
                         {
                             if (int.TryParse(progress, out int secondsRemaining))
@@ -491,7 +491,7 @@ namespace FlowController
 
                     if (stepText.Contains("Loop from Step"))
                     {
-                        // Extract loop end step 
+                        // Extract total loop count
                         // Format: "Loop from Step X, Y times"
                         var loopMatch = System.Text.RegularExpressions.Regex.Match(stepText, @"Loop from Step (\d+), (\d+) times");
                         if (loopMatch.Success &&

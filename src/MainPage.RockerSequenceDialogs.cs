@@ -50,7 +50,7 @@ public partial class MainPage : ContentPage
     headerLayout.Add(pageTitle);
     layout.Add(headerLayout);
 
-    // AJOUT: Titre compact
+    // Titre compact
     var subtitleLabel = new Label
     {
         Text = "SELECT DEVICES",
@@ -150,7 +150,7 @@ public partial class MainPage : ContentPage
     selectionFrame.Content = frameContent;
     layout.Add(selectionFrame);
 
-    // IMPORTANT: Select All fonctionne maintenant
+    // Handle Select All checkbox changes
     selectAllCheckbox.CheckedChanged += (s, e) =>
     {
         foreach (var (checkbox, _) in deviceCheckboxes)
@@ -276,7 +276,7 @@ public partial class MainPage : ContentPage
     headerLayout.Add(pageTitle);
     layout.Add(headerLayout);
 
-    // AJOUT: Titre compact
+    // Titre compact
     var subtitleLabel = new Label
     {
         Text = "SELECT DEVICES",
@@ -345,7 +345,7 @@ public partial class MainPage : ContentPage
     {
         var checkbox = new CheckBox
         {
-            Color = Color.FromArgb("#1A642C"), // IMPORTANT: Couleur des coches
+            Color = Color.FromArgb("#1A642C"), // Couleur des coches
             IsChecked = deviceIndex == currentDeviceIndex // Seul le device actuel est coché par défaut
         };
 
@@ -374,7 +374,7 @@ public partial class MainPage : ContentPage
     selectionFrame.Content = frameContent;
     layout.Add(selectionFrame);
 
-    // IMPORTANT: Select All fonctionne maintenant
+    // Handle Select All checkbox changes
     selectAllCheckbox.CheckedChanged += (s, e) =>
     {
         foreach (var (checkbox, _) in deviceCheckboxes)
