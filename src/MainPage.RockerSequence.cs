@@ -13,12 +13,10 @@ using Plugin.BLE.Abstractions.EventArgs;
 using ScottPlot.Maui;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using Color = Microsoft.Maui.Graphics.Color;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 #if ANDROID
     using Android.Content;
     using Android.Net;
     using Android.Net.Wifi.P2p;
-#else
 #endif
 #if WINDOWS
     using Windows.Networking.Connectivity;
