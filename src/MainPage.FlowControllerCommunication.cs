@@ -547,8 +547,7 @@ namespace FlowController
                 }
 
                 // Calculate T0 AFTER the first loop so that the newest sample perfectly anchors to "Now"
-                DateTime realTimeNow = DateTime.Now;
-                DateTime t0 = realTimeNow.AddSeconds(-maxElapsedSec);
+                DateTime t0 = DateTime.Now.AddSeconds(-maxElapsedSec);
 
                 // Map final plot arrays using the corrected, absolute timeline anchor
                 foreach (var item in parsedLines)

@@ -209,7 +209,7 @@ namespace FlowController
         }
 
         /// <summary>
-        /// Downsample the last N points fully, and older points by halving each time
+        /// Keep the last N points fully, and downsample older points by halving each time
         /// Modifies the list in-place
         /// </summary>
         private static void ApplyHalvingDownsampling(List<PlotDataPoint> data, int recentCount, int maxTotalPoints)
