@@ -12,7 +12,7 @@ using Windows.Storage;
 using Windows.Storage.Pickers;
 #endif
 
-// ─── Scottplot.maui ───
+// ─── ScottPlot.Maui ───
 using ScottPlot;
 using ScottPlot.Maui;
 using Microsoft.Maui.Graphics;
